@@ -6,9 +6,8 @@ using System.ComponentModel;
 using AlgoEmmc;
 using AlgoFoundation;
 using AlgoSdCardBasic;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.LumenX.Utilities;
-using DataIO.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
 using eMMC;
 using SdPhy;
 using ViperExceptions;
@@ -20,7 +19,7 @@ using static eMMC.EmmcCommand;
 [Serializable]
 public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
 {
-    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
     /* eCSD masks */
     private const byte ECsd160PartitionSupportMask = 0x07;
@@ -851,7 +850,7 @@ public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
     private void ReadExtCsd()
     {
         _api.SendCommand(Cmd8SendExtCsd, SdResponseType.NoResp, false);
-        SdApiData retVal = _api.ReadDataEcsd(1, EmmcDriver.EXT_CSD_BLOCK_SIZE, _emmcEcsd.EcsdTempData,
+        SdApiResponse retVal = _api.ReadDataEcsd(1, EmmcDriver.EXT_CSD_BLOCK_SIZE, _emmcEcsd.EcsdTempData,
                                 _parms.BusyTimeoutMs);
         if (retVal.Fail)
         {
