@@ -45,9 +45,12 @@ namespace SdPhy
     /// <summary>A command's response: ResponseData[0] holds card status bits 7-0, [3] bits 31-24.</summary>
     public class SdResponse
     {
-        public SdResponse(uint status)
+        public SdResponse(uint status) : this(BitConverter.GetBytes(status)) { }
+
+        /// <summary>A long (R2) response, least significant byte first.</summary>
+        public SdResponse(byte[] data)
         {
-            ResponseData = BitConverter.GetBytes(status);
+            ResponseData = data;
         }
 
         public byte[] ResponseData { get; }
