@@ -33,11 +33,23 @@ namespace eMMC
     {
         Version450,
         Version451,
+        EMMC_VERSION_4_5_0_TO_4_5_1_INDICATOR = Version450,
+        EMMC_VERSION_4_5_1 = Version451,
+        VERSION_451 = Version451,
+    }
+
+    public enum eMmcDriverValidationError : uint
+    {
+        UnsupportedEmmcVersion = 111,
     }
 
     public enum EmmcEraseMethod
     {
         EraseWithSecureTrim,
+        EmmcFullMultiPartEmptyVerify,
+        EmmcMultiPartEmptyVerify,
+        EXT_CSD_11_REALISTIC_ERASE,
+        TRIM,
     }
 
     public enum SdDataWidth

@@ -163,6 +163,7 @@ namespace eMMC
             uint arg = _method switch
             {
                 EmmcEraseMethod.EraseWithSecureTrim => 0x80000001,
+                EmmcEraseMethod.TRIM => 0x00000001,
                 _ => 0x00000000,
             };
             bool allPartitions = _method.ToString().Contains("MultiPart");
@@ -272,6 +273,18 @@ namespace eMMC
             : base(api, parms, ecsd, new[] { 163 }, new byte[] { 0x01 }) { }
         public override string Name => "eCSD[163] - Background operations enable";
         public byte BkopsEnable { get => Values[0]; set => Values[0] = value; }
+    }
+
+    /// <summary>eCSD[167] WR_REL_SET; the job's default comes from Parameters.</summary>
+    public class EmmcEcsd167WriteRelSetting : EmmcEcsdSetting
+    {
+        public EmmcEcsd167WriteRelSetting(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo ecsd)
+            : base(api, parms, ecsd, new[] { 167 }, new byte[] { 0x1F })
+        {
+            Values[0] = parms.WriteReliabilitySettingDefaultValue;
+        }
+        public override string Name => "eCSD[167] - Write reliability setting";
+        public byte WriteReliabilitySetting { get => Values[0]; set => Values[0] = value; }
     }
 
     /// <summary>eCSD[169] FW_CONFIG.</summary>
@@ -438,6 +451,12 @@ namespace eMMC
         public void BeginWrite(IMultiSlice slice) =>
             Check(_api.WriteData(slice.NumberOfSlices, _parms.PageSize, slice.Data, _parms.BusyTimeoutMs), slice);
         public void EndWrite(IMultiSlice slice) { }
+    }
+
+    /// <summary>The user-area write used without the TurboBoost licence.</summary>
+    public class EmmcWriteOperationNoTurboBoost : EmmcWriteOperation
+    {
+        public EmmcWriteOperationNoTurboBoost(ISdApi api, EmmcParameters parms) : base(api, parms) { }
     }
 
     public class EmmcReadOperation : EmmcDataOperation, IProduceDataV3

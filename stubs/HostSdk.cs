@@ -129,11 +129,14 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         VenusDataWriteReadMismatch,
         VenusParameterOutOfRange,
         VenusParameterRunTimeValueInvalid,
-        CommandTimeout,
         SwitchError,
         DeviceIdMismatch,
-        VerifyError,
         ImageTooLarge,
+        CommandTimeout = VenusDataCouldNotBeProcessed,
+        VerifyError = VenusDataWriteReadMismatch,
+        InvalidAccessRegisterSetting = VenusParameterRunTimeValueInvalid,
+        SdInvalidCardState = VenusParameterRunTimeValueInvalid,
+        InvalidEcsdSetting = VenusParameterOutOfRange,
     }
 }
 
@@ -163,6 +166,8 @@ namespace AlgoFoundation
         Calibration = 4,
         ReleaseBuild = 8,
         ManualAndReadOnly = 16,
+        ReadWrite = ReleaseBuild,
+        ReadOnly = ManualAndReadOnly,
     }
 
     public enum ConfigurationPresentation
@@ -188,6 +193,13 @@ namespace AlgoFoundation
             Presentation = presentation;
         }
 
+        public ConfigurableAttribute(string name, ConfigurationAccess access, string info, string category,
+            ConfigurationPresentation presentation = ConfigurationPresentation.Default)
+            : this(name, access, info, presentation)
+        {
+            CategoryName = category;
+        }
+
         public string Name { get; }
         public ConfigurationAccess Access { get; }
         public string Info { get; set; }
@@ -198,6 +210,8 @@ namespace AlgoFoundation
     public enum ManufacturerList
     {
         Toshiba,
+        Micron,
+        SanDisk,
     }
 }
 

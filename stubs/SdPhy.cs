@@ -86,12 +86,19 @@ namespace SdPhy
     public enum SdVoltage
     {
         V18,
+        Voltage_3V3,
+        Voltage_1V8 = V18,
+        VoltageType3p3V = Voltage_3V3,
     }
 
     public enum SdClock
     {
         Maximum,
         b1MHz,
+        Clock52MHz,
+        Clock26MHz,
+        Clock50Mhz,
+        Clock25Mhz,
     }
 
     public enum DutCrcMode

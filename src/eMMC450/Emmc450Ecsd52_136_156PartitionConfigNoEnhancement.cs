@@ -1,14 +1,14 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using DataIO.Viper.DriverInterface;
-using DataIO.Logger;
+using AlbeRo.Viper.DriverInterface;
+using AlbeRo.Logger;
 using SdPhy;
 using eMMC;
 using AlgoEmmc;
 using ViperExceptions;
 using AlgoFoundation;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 
 namespace Emmc450
@@ -146,7 +146,7 @@ namespace Emmc450
         public SfValuePartCompleted PartSettingCompleted { get; set; }
 
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// PARTITIONING_SUPPORT bits 2:0. Run requires the masked value to be exactly 0x05 before
@@ -386,11 +386,11 @@ namespace Emmc450
             // handling below. Every other value returns from inside the switch.
             switch (_parms.JobType)
             {
-                case EcsdJobOperation.IgnoredParm:
+                case EcsdJobOperation.Ignore:
                     Logger.Info("   DUT{0} - IGNORE all Partition Setup - operation is NOT enabled", _parms.DutId);
                     return;
 
-                case EcsdJobOperation.Erase:
+                case EcsdJobOperation.Program:
                     // The partition writes need the masked PARTITIONING_SUPPORT value to be
                     // exactly 0x05. Otherwise the job stops before any CMD6 is sent.
                     if (0x05 != (byte)(_emmcEcsd.EcsdData[160] & ECsd160PartitionSupportMask))
@@ -441,11 +441,11 @@ namespace Emmc450
 
                     return;
 
-                case EcsdJobOperation.VerifyErase:
+                case EcsdJobOperation.Verify:
                     VerifyPartitionSettings(_emmcEcsd.EcsdData);
                     return;
 
-                case EcsdJobOperation.NotSet:
+                case EcsdJobOperation.Load:
                     break;
 
                 default:
@@ -454,7 +454,7 @@ namespace Emmc450
 
             // Normal load mode reads the device's current layout into the job settings. The step
             // is enabled only if any partition feature or the completion flag is already set.
-            if (_parms.LoadType == LoadOperationFlag.Normal)
+            if (_parms.LoadType == LoadOperationFlag.QC)
             {
 
                 bool saveJob = false;

@@ -302,8 +302,8 @@ namespace Emmc450
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 // Both commands put the job into ReadMode1F. They differ only in LoadType, which
                 // decides how the operations treat the load.
-                this.Parameters.JobType = EcsdJobOperation.ReadMode1F;
-                this.Parameters.LoadType = LoadOperationFlag.AlgoDisable;
+                this.Parameters.JobType = EcsdJobOperation._Default;
+                this.Parameters.LoadType = LoadOperationFlag.ReadToDevice;
                 // The command is also passed to every operation list, and their combined reply
                 // becomes the result.
                 result = this.HandDownStringCommand(cmd,
@@ -319,10 +319,10 @@ namespace Emmc450
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                this.Parameters.JobType = EcsdJobOperation.ReadMode1F;
+                this.Parameters.JobType = EcsdJobOperation._Default;
                 // LoadFmtLfm selects the load-from-master handling described above, instead of
                 // disabling the algo.
-                this.Parameters.LoadType = LoadOperationFlag.LoadFmtLfm;
+                this.Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
                 result = this.HandDownStringCommand(cmd,
                     this.PreRegionOperations,
                     this.PreRegionOperationsSet2,

@@ -151,9 +151,9 @@ namespace Emmc450
             // This erase uses EmmcMultiPartEmptyVerify, the method chosen in the constructor.
             this.EraseOperation = new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
 
-            // PreRegionOperations[1] is the EmmcAlgo450ReadEcsd added above. Reordering that list
+            // PreRegionOperations[0] is the card init added above. Reordering that list
             // changes what this step receives.
-            this.PreRegionOperationsSet2.Add(new Emmc450Ecsd52_136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, this.PreRegionOperations[1])); 
+            this.PreRegionOperationsSet2.Add(new Emmc450Ecsd52_136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, this.PreRegionOperations[0])); 
             this.PreRegionOperationsSet2.Add(new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
             this.PreRegionOperationsSet2.Add(new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
             // No write-reliability step is listed in this driver, though the feature text still
@@ -251,8 +251,8 @@ namespace Emmc450
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 // ReadMode1F with AlgoDisable sets the algo up for read-only access by a second
                 // master.
-                this.Parameters.JobType = EcsdJobOperation.ReadMode1F;
-                this.Parameters.LoadType = LoadOperationFlag.AlgoDisable;
+                this.Parameters.JobType = EcsdJobOperation._Default;
+                this.Parameters.LoadType = LoadOperationFlag.ReadToDevice;
                 // The command is forwarded to all operation lists, and their reply replaces the
                 // error text.
                 result = this.HandDownStringCommand(cmd,
@@ -268,9 +268,9 @@ namespace Emmc450
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                this.Parameters.JobType = EcsdJobOperation.ReadMode1F;
+                this.Parameters.JobType = EcsdJobOperation._Default;
                 // LoadFmtLfm differs from algo_read only in LoadType.
-                this.Parameters.LoadType = LoadOperationFlag.LoadFmtLfm;
+                this.Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
                 result = this.HandDownStringCommand(cmd,
                     this.PreRegionOperations,
                     this.PreRegionOperationsSet2,

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
-using DataIO.Viper.DriverBase.Driver;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverBase.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
 using AlgoFoundation;
 using SdPhy;
@@ -164,7 +164,7 @@ namespace Emmc450
 			EraseOperation = new EmmcEraseOperationFull(SdApi, Parameters, EmmcEcsd, EraseMethod);
 
 			// Operation sequence 2 - Algo specific
-			PreRegionOperationsSet2.Add(new EmmcEcsd136_156PartitionConfig(SdApi, Parameters, EmmcEcsd, PowerDown,
+			PreRegionOperationsSet2.Add(new Emmc450Ecsd52_136_156PartitionConfig(SdApi, Parameters, EmmcEcsd, PowerDown,
 				PowerUp, PreRegionOperations[0]));
 			// Set 2 runs in list order. Partition config comes first because it can power-cycle
 			// the device and re-run card init (PreRegionOperations[0]) before the other ECSD
@@ -248,9 +248,9 @@ namespace Emmc450
 				SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
 				// The job type is switched on the shared Parameters before the command is handed
 				// to the operation lists, so each operation reads the new mode.
-				Parameters.JobType = EcsdJobOperation.TYPE_0x2FF_OPTION5B_OTHER_JOB_TYPES;
+				Parameters.JobType = EcsdJobOperation._Default;
 				// Read from flash
-				Parameters.LoadType = LoadOperationFlag.CLASSIC_INTERFACE_BOOT_MODE_BY_CPU;
+				Parameters.LoadType = LoadOperationFlag.ReadToDevice;
 				result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2,
 						PostRegionOperations, PostRegionOperationsSet2);
 			}
@@ -258,9 +258,9 @@ namespace Emmc450
 			if (cmd == "algo_lfm")
 			{
 				SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-				Parameters.JobType = EcsdJobOperation.TYPE_0x2FF_OPTION5B_OTHER_JOB_TYPES;
+				Parameters.JobType = EcsdJobOperation._Default;
 				// Read from flash
-				Parameters.LoadType = LoadOperationFlag.NORMAL_SPEED_BOOT_WRITE_BOOT_FROM_CONTROLLER_TO_ARTERMIS;
+				Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
 				result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2,
 						PostRegionOperations, PostRegionOperationsSet2);
 			}

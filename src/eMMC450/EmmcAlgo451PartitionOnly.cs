@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using DataIO.Viper.DriverBase.Driver;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverBase.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
 using SdPhy;
 
@@ -147,7 +147,7 @@ namespace Emmc450
 			EraseOperation = new EmmcEraseOperationFull(SdApi, Parameters, EmmcEcsd, EraseMethod);
 
 			// Operation sequence 2 - Algo specific
-			PreRegionOperationsSet2.Add(new EmmcEcsd136_156PartitionConfigNoEnhancement(SdApi, Parameters, EmmcEcsd,
+			PreRegionOperationsSet2.Add(new Emmc450Ecsd52_136_156PartitionConfigNoEnhancement(SdApi, Parameters, EmmcEcsd,
 				PowerDown, PowerUp, PreRegionOperations[0]));
 			PreRegionOperationsSet2.Add(new EmmcEcsd162ResetPinConfig(SdApi, Parameters, EmmcEcsd));
 			PreRegionOperationsSet2.Add(new EmmcEcsd163BkopsEnable(SdApi, Parameters, EmmcEcsd));
@@ -227,9 +227,9 @@ namespace Emmc450
 				SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
 				// The new job type and load type are set on the shared Parameters before the
 				// command is handed down, so every operation sees them.
-				Parameters.JobType = EcsdJobOperation.TYPE_0x2FF_OPTION5B_OTHER_JOB_TYPES;
+				Parameters.JobType = EcsdJobOperation._Default;
 				// Read from flash
-				Parameters.LoadType = LoadOperationFlag.CLASSIC_INTERFACE_BOOT_MODE_BY_CPU;
+				Parameters.LoadType = LoadOperationFlag.ReadToDevice;
 				result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2,
 						PostRegionOperations, PostRegionOperationsSet2);
 			}
@@ -237,9 +237,9 @@ namespace Emmc450
 			if (cmd == "algo_lfm")
 			{
 				SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-				Parameters.JobType = EcsdJobOperation.TYPE_0x2FF_OPTION5B_OTHER_JOB_TYPES;
+				Parameters.JobType = EcsdJobOperation._Default;
 				// Read from flash
-				Parameters.LoadType = LoadOperationFlag.NORMAL_SPEED_BOOT_WRITE_BOOT_FROM_CONTROLLER_TO_ARTERMIS;
+				Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
 				result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2,
 						PostRegionOperations, PostRegionOperationsSet2);
 			}

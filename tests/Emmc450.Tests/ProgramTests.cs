@@ -87,6 +87,7 @@ namespace Emmc450.Tests
 
             var e = Assert.Throws<ViperException>(() => host.Run());
             Assert.Equal(ErrorCodes.VenusDataWriteReadMismatch, e.Code);
+            Assert.Contains("General Purpose Partition 1 size does not match", e.Message);
         }
 
         [Fact]
@@ -100,7 +101,7 @@ namespace Emmc450.Tests
             var other = Host(chip, EcsdJobOperation.Verify, ("User Data Area", Pattern(3000, 9)));
             Layout(other, 1);
             var e = Assert.Throws<ViperException>(() => other.Run());
-            Assert.Equal(ErrorCodes.VerifyError, e.Code);
+            Assert.Contains("Verify - Page: 0", e.Message);
         }
 
         [Fact]
