@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using AlbeRo.Viper.DriverBase.Driver;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using SdPhy;
@@ -36,6 +37,7 @@ namespace eMMC
         EMMC_VERSION_4_5_0_TO_4_5_1_INDICATOR = Version450,
         EMMC_VERSION_4_5_1 = Version451,
         VERSION_451 = Version451,
+        eMMCVersion451 = Version451,
     }
 
     public enum eMmcDriverValidationError : uint
@@ -50,6 +52,7 @@ namespace eMMC
         EmmcMultiPartEmptyVerify,
         EXT_CSD_11_REALISTIC_ERASE,
         TRIM,
+        EraseWithTrimEnableAndPurge,
     }
 
     public enum SdDataWidth
@@ -132,6 +135,11 @@ namespace eMMC
         public uint Rca { get; set; } = 0x00010000;
         /// <summary>User area pages left once the partition setup is applied.</summary>
         public long UsableUserPartitionSize { get; set; }
+        /// <summary>General-purpose partition sizes in pages, as the older partition classes hand them on.</summary>
+        public long GenPurposePartSize1 { get; set; }
+        public long GenPurposePartSize2 { get; set; }
+        public long GenPurposePartSize3 { get; set; }
+        public long GenPurposePartSize4 { get; set; }
     }
 
     /// <summary>Base of the eMMC algos: device data, settings, regions and operation lists.</summary>
@@ -172,6 +180,10 @@ namespace eMMC
         public int BusyTimeoutMs { get; set; } = 1000;
         public bool SdHc { get; set; } = true;
         public bool IsHsType { get; set; }
+        public bool IsEmmc { get; set; }
+        public bool BlanckCheck { get; set; }
+        public DriverReleaseStatus ReleaseStatus { get; set; }
+        public AlgoVersioning AlgoVersioning { get; set; }
         public int PageSize { get; set; } = 512;
         public int DataWidth { get; set; } = 8;
         public SdDataMode DataMode { get; set; } = SdDataMode.Sdr;

@@ -78,6 +78,22 @@ namespace eMMC
             return (ecsd[gpp] | ecsd[gpp + 1] << 8 | ecsd[gpp + 2] << 16) * (long)ecsd[221] * ecsd[224] * 1024;
         }
 
+        /// <summary>CRC32 the chip's CRC register computes over pages read from an address on.</summary>
+        protected uint ChipCrc(uint address, long firstSlice, int slices)
+        {
+            _api.SetCrcLoadValue(0, DutCrcMode.Clock);
+            _api.SendCommand(EmmcCommand.ReadMultiBlock, address);
+            var resp = _api.BeginVerifyData(slices, _parms.PageSize, _parms.PageSize, firstSlice);
+            if (!resp.Fail)
+                resp = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
+            _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdResponseType.R1b);
+            uint crc = _api.GetCrcResultRegisterValue();
+            _api.SetCrcLoadValue(0, DutCrcMode.Constant);
+            if (resp.Fail)
+                throw Error(ErrorCodes.CommandFailed, resp.ResponseString);
+            return crc;
+        }
+
         /// <summary>Selects the partition data commands go to: eCSD[179] bits 2-0.</summary>
         protected void SelectPartition(int partitionAccess)
         {
@@ -163,7 +179,7 @@ namespace eMMC
             uint arg = _method switch
             {
                 EmmcEraseMethod.EraseWithSecureTrim => 0x80000001,
-                EmmcEraseMethod.TRIM => 0x00000001,
+                EmmcEraseMethod.TRIM or EmmcEraseMethod.EraseWithTrimEnableAndPurge => 0x00000001,
                 _ => 0x00000000,
             };
             bool allPartitions = _method.ToString().Contains("MultiPart");
@@ -367,16 +383,7 @@ namespace eMMC
             foreach (var region in _parms.BaseAlgoRef.MemoryRegions.Where(r => r.ImageSize != 0))
             {
                 SelectPartition(region.PartitionAccess);
-                _api.SetCrcLoadValue(0, DutCrcMode.Clock);
-                _api.SendCommand(EmmcCommand.ReadMultiBlock, 0u);
-                var resp = _api.BeginVerifyData((int)region.ImageSize, _parms.PageSize, _parms.PageSize, 0);
-                if (!resp.Fail)
-                    resp = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
-                _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdResponseType.R1b);
-                uint crc = _api.GetCrcResultRegisterValue();
-                _api.SetCrcLoadValue(0, DutCrcMode.Constant);
-                if (resp.Fail)
-                    throw Error(ErrorCodes.CommandFailed, resp.ResponseString);
+                uint crc = ChipCrc(0, 0, (int)region.ImageSize);
                 Logger.Info("DUT{0} - {1}: CRC32 of 0x{2:X} pages = 0x{3:X8}", _parms.DutId, region.Name, region.ImageSize, crc);
             }
             SelectPartition(0);
@@ -406,9 +413,10 @@ namespace eMMC
     public abstract class EmmcDataOperation : EmmcOperation, IRegionOperation
     {
         private readonly int _partitionAccess;
-        private readonly EmmcCommand _transfer;
+        private readonly EmmcCommand? _transfer;
 
-        protected EmmcDataOperation(ISdApi api, EmmcParameters parms, int partitionAccess, EmmcCommand transfer)
+        /// <summary>transfer: the multi-block command each range opens; none for a CRC-only verify.</summary>
+        protected EmmcDataOperation(ISdApi api, EmmcParameters parms, int partitionAccess, EmmcCommand? transfer)
             : base(api, parms, null)
         {
             _partitionAccess = partitionAccess;
@@ -420,17 +428,43 @@ namespace eMMC
         public long SliceSize => _parms.PageSize;
         public override void Run() { }
 
-        public void BeginRange(IMemoryRegion region, long startSliceIndex)
+        /// <summary>The open range: its address, first slice, slices so far and their CRC32.</summary>
+        protected uint _rangeAddress;
+        protected long _rangeStart;
+        protected int _rangeSlices;
+        protected uint _rangeCrc;
+
+        public virtual void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
             SelectPartition(_partitionAccess);
-            _api.SendCommand(_transfer, (uint)(_parms.SdHc ? startSliceIndex : startSliceIndex * region.SliceSizeBytes));
+            _rangeAddress = (uint)(_parms.SdHc ? startSliceIndex : startSliceIndex * region.SliceSizeBytes);
+            _rangeStart = startSliceIndex;
+            _rangeSlices = 0;
+            _rangeCrc = 0;
+            if (_transfer.HasValue)
+                _api.SendCommand(_transfer.Value, _rangeAddress);
         }
 
-        public void EndRange(int[] rangeCrc)
+        public virtual void EndRange(int[] rangeCrc)
         {
             _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdResponseType.R1b);
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 throw Error(ErrorCodes.CommandTimeout, "CMD12 - Time out error.");
+        }
+
+        /// <summary>Counts a slice of the range into its CRC32.</summary>
+        protected void Tally(IMultiSlice slice)
+        {
+            _rangeSlices += slice.NumberOfSlices;
+            _rangeCrc = Crc32.Update(_rangeCrc, slice.Data);
+        }
+
+        /// <summary>The range's CRC32 must equal the one the chip computes over the same pages.</summary>
+        protected void CheckRangeCrc()
+        {
+            uint chip = ChipCrc(_rangeAddress, _rangeStart, _rangeSlices);
+            if (chip != _rangeCrc)
+                throw Error(ErrorCodes.VerifyError, $"CRC32 of 0x{_rangeSlices:X} pages from page {_rangeStart}: expected 0x{_rangeCrc:X8}, chip 0x{chip:X8}");
         }
 
         protected void Check(SdApiResponse resp, IMultiSlice slice)
@@ -448,8 +482,11 @@ namespace eMMC
         protected EmmcWriteOperation(ISdApi api, EmmcParameters parms, int partitionAccess, int option)
             : base(api, parms, partitionAccess, EmmcCommand.WriteMultiBlock) { }
         public override string Name => "Write";
-        public void BeginWrite(IMultiSlice slice) =>
+        public void BeginWrite(IMultiSlice slice)
+        {
             Check(_api.WriteData(slice.NumberOfSlices, _parms.PageSize, slice.Data, _parms.BusyTimeoutMs), slice);
+            Tally(slice);
+        }
         public void EndWrite(IMultiSlice slice) { }
     }
 
@@ -459,6 +496,18 @@ namespace eMMC
         public EmmcWriteOperationNoTurboBoost(ISdApi api, EmmcParameters parms) : base(api, parms) { }
     }
 
+    /// <summary>User-area write whose every range is checked by CRC32 against the chip's CRC register.</summary>
+    public class EmmcWriteOperationCrc32 : EmmcWriteOperation
+    {
+        public EmmcWriteOperationCrc32(ISdApi api, EmmcParameters parms) : base(api, parms) { }
+
+        public override void EndRange(int[] rangeCrc)
+        {
+            base.EndRange(rangeCrc);
+            CheckRangeCrc();
+        }
+    }
+
     public class EmmcReadOperation : EmmcDataOperation, IProduceDataV3
     {
         public EmmcReadOperation(ISdApi api, EmmcParameters parms) : this(api, parms, 0) { }
@@ -466,8 +515,11 @@ namespace eMMC
             : base(api, parms, partitionAccess, EmmcCommand.ReadMultiBlock) { }
         public override string Name => "Read";
         public override bool ModifiesDevice => false;
-        public void Read(IMultiSlice slice) =>
+        public void Read(IMultiSlice slice)
+        {
             Check(_api.ReadData(slice.NumberOfSlices, _parms.PageSize, slice.Data, _parms.BusyTimeoutMs), slice);
+            Tally(slice);
+        }
     }
 
     /// <summary>Compares the chip with the site's image buffer, slice by slice.</summary>
@@ -571,5 +623,37 @@ namespace eMMC
     public class EmmcGeneralUser4VerifyOperation : EmmcVerifyOperation
     {
         public EmmcGeneralUser4VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 7) { }
+    }
+
+    /// <summary>User-area read whose every range is checked by CRC32 against the chip's CRC register.</summary>
+    public class EmmcReadOperationCrc32 : EmmcReadOperation
+    {
+        public EmmcReadOperationCrc32(ISdApi api, EmmcParameters parms) : base(api, parms) { }
+
+        public override void EndRange(int[] rangeCrc)
+        {
+            base.EndRange(rangeCrc);
+            CheckRangeCrc();
+        }
+    }
+
+    /// <summary>User-area verify by CRC32: the image's CRC against the one the chip computes.</summary>
+    public class EmmcVerifyOperationCrc32 : EmmcDataOperation, IConsumeDataV3
+    {
+        public EmmcVerifyOperationCrc32(ISdApi api, EmmcParameters parms)
+            : base(api, parms, 0, null) { }
+        public override string Name => "Verify CRC32";
+        public override bool ModifiesDevice => false;
+        public void BeginWrite(IMultiSlice slice) => Tally(slice);
+        public void EndWrite(IMultiSlice slice) { }
+        public override void EndRange(int[] rangeCrc) => CheckRangeCrc();
+    }
+
+    /// <summary>HS_TIMING eCSD[185] to high speed for the data transfers.</summary>
+    public class EmmcSetHighSpeedModeOperation : EmmcOperation
+    {
+        public EmmcSetHighSpeedModeOperation(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo ecsd) : base(api, parms, ecsd) { }
+        public override string Name => "eCSD[185] - High speed mode";
+        public override void Run() => WriteEcsdByte(185, 0x01);
     }
 }

@@ -140,6 +140,14 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     }
 }
 
+namespace AlbeRo.Viper.DriverBase.Driver
+{
+    public enum DriverReleaseStatus
+    {
+        NoRestrictions,
+    }
+}
+
 namespace ViperExceptions
 {
     using AlbeRo.Viper.DriverInterface.Driver;
@@ -207,6 +215,19 @@ namespace AlgoFoundation
         public ConfigurationPresentation Presentation { get; set; }
     }
 
+    /// <summary>Name and version of an algo family, as the older SDK records them.</summary>
+    public class AlgoVersioning
+    {
+        public AlgoVersioning(string name, string version)
+        {
+            Name = name;
+            Version = version;
+        }
+
+        public string Name { get; }
+        public string Version { get; }
+    }
+
     public enum ManufacturerList
     {
         Toshiba,
@@ -234,5 +255,4 @@ namespace AlbeRo.Logger
 // marker each, so that their using directives resolve.
 namespace AlgoEmmc { internal static class NamespaceMarker { } }
 namespace AlbeRo.Viper.DriverBase { internal static class NamespaceMarker { } }
-namespace AlbeRo.Viper.DriverBase.Driver { internal static class NamespaceMarker { } }
 namespace AlbeRo.Viper.DriverInterface { internal static class NamespaceMarker { } }

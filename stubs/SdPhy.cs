@@ -89,6 +89,8 @@ namespace SdPhy
         Voltage_3V3,
         Voltage_1V8 = V18,
         VoltageType3p3V = Voltage_3V3,
+        Voltage270To360V = Voltage_3V3,
+        Voltage160To195V = V18,
     }
 
     public enum SdClock

@@ -280,7 +280,7 @@ namespace SdPhy
                 return error;
             var data = Stored(Partition, _block, blockCount);
             _block += blockCount;
-            _crc = Crc32(_crc, data);
+            _crc = Crc32.Update(_crc, data);
             _verifyResult = new SdApiResponse(false, "ok");
             if (_crcMode == DutCrcMode.Constant)
             {
@@ -310,9 +310,12 @@ namespace SdPhy
         }
 
         public uint GetCrcResultRegisterValue() => _crc;
+    }
 
+    public static class Crc32
+    {
         /// <summary>CRC-32 (IEEE) continued from a previous value.</summary>
-        public static uint Crc32(uint crc, byte[] data)
+        public static uint Update(uint crc, byte[] data)
         {
             crc = ~crc;
             foreach (byte b in data)

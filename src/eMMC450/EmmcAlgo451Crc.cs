@@ -2,9 +2,8 @@ namespace Emmc450
 {
     using System.Collections.ObjectModel;
     using System.Linq;
-    using DataIO.Viper.DriverBase.Driver;
-    using DataIO.Viper.DriverInterface.Driver;
-    using Sd;
+    using AlbeRo.Viper.DriverBase.Driver;
+    using AlbeRo.Viper.DriverInterface.Driver;
     using eMMC;
     using SdPhy;
 
@@ -66,7 +65,7 @@ namespace Emmc450
             DataMode = SdDataMode.Sdr;
             ClockSpeed = SdClock.Clock26MHz;
 
-            EcsdJobOperation = eMMC.EcsdJobOperation.InvalidType;
+            EcsdJobOperation = eMMC.EcsdJobOperation._Default;
 
 
             BlanckCheck = false;
@@ -109,10 +108,11 @@ namespace Emmc450
                 GenPurposePartSize1 = 0,
                 GenPurposePartSize2 = 0,
                 GenPurposePartSize3 = 0,
-                GenPurposePartSize4 = 0
+                GenPurposePartSize4 = 0,
+                BaseAlgoRef = this
             };
 
-            User = new MemoryRegion("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
+            User = new MemoryRegionV3("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
             if (NumBoot1Pages != 0)
             {
                 Boot1 = new EmmcBoot1MemoryRegion("Boot Area Partition 1", NumBoot1Pages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
@@ -136,9 +136,9 @@ namespace Emmc450
             PowerDown = new EmmcPowerDownOperation(SdApi, Parameters);
 
             PreRegionOperations.Add(new EmmcInitCardOperation(SdApi, Parameters, EmmcEcsd));
-            PreRegionOperations.Add(new EmmcAlgo450PrintEcsd(SdApi, Parameters, EmmcEcsd));
+            PreRegionOperations.Add(new EmmcAlgo450ReadEcsd(SdApi, Parameters, EmmcEcsd));
             PreRegionOperations.Add(new EmmcIdCheckOperation(SdApi, Parameters, EmmcEcsd));
-            PreRegionOperations.Add(new EmmcEraseOperation(SdApi, Parameters, EmmcEcsd, EraseMethod));
+            PreRegionOperations.Add(new EmmcEraseOperationFull(SdApi, Parameters, EmmcEcsd, EraseMethod));
             // PreRegionOperations[0] is the init-card step added just above; adding any step
             // before it would hand the partition step the wrong operation.
             PreRegionOperations.Add(new Emmc450Ecsd52_136_156PartitionConfig(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]));
@@ -180,7 +180,7 @@ namespace Emmc450
         {
             bool retVal = false;
 
-            if (EcsdJobOperation == eMMC.EcsdJobOperation.InvalidType)
+            if (EcsdJobOperation == eMMC.EcsdJobOperation._Default)
             {
                 errors.Add(new DriverValidationError(112, "eCSD operation setting - please select a valid Processing type for this job."));
                 retVal = true;
@@ -208,23 +208,23 @@ namespace Emmc450
         // Handles pre and post operations string commands
         public override string Put(string cmd)
         {
-            Sd.BasicSdDriver.Logger.Info("  AlgoEmmc451 --> Put(string cmd) is called with: '{0}'", cmd);
+            SdFpgaDesign.Logger.Info("  AlgoEmmc451 --> Put(string cmd) is called with: '{0}'", cmd);
             string result = "unknown command";
 
             if (cmd == "algo_read")
             {
-                Sd.BasicSdDriver.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
+                SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 // JobType is cleared for read-type jobs, so the eCSD operations that share
                 // Parameters see no processing type while reading.
-                Parameters.JobType = eMMC.EcsdJobOperation.InvalidType;
-                Parameters.LoadType = eMMC.LoadOperationFlag.Read;
+                Parameters.JobType = eMMC.EcsdJobOperation._Default;
+                Parameters.LoadType = eMMC.LoadOperationFlag.ReadToDevice;
                 result = HandDownStringCommand(cmd);
             }
             if (cmd == "algo_lfm")
             {
-                Sd.BasicSdDriver.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                Parameters.JobType = eMMC.EcsdJobOperation.InvalidType;
-                Parameters.LoadType = eMMC.LoadOperationFlag.Lfm;
+                SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
+                Parameters.JobType = eMMC.EcsdJobOperation._Default;
+                Parameters.LoadType = eMMC.LoadOperationFlag.ReadToMasterSettings;
                 result = HandDownStringCommand(cmd);
             }
 

@@ -2,9 +2,8 @@ namespace Emmc450
 {
     using System.Collections.ObjectModel;
     using System.Linq;
-    using DataIO.Viper.DriverBase.Driver;
-    using DataIO.Viper.DriverInterface.Driver;
-    using Sd;
+    using AlbeRo.Viper.DriverBase.Driver;
+    using AlbeRo.Viper.DriverInterface.Driver;
     using eMMC;
     using SdPhy;
 
@@ -71,7 +70,7 @@ namespace Emmc450
 
             // Starts as InvalidType so Validate rejects the job until a processing type has been
             // chosen.
-            EcsdJobOperation = eMMC.EcsdJobOperation.InvalidType;
+            EcsdJobOperation = eMMC.EcsdJobOperation._Default;
 
 
             BlanckCheck = false;
@@ -117,10 +116,11 @@ namespace Emmc450
                 GenPurposePartSize1 = 0,
                 GenPurposePartSize2 = 0,
                 GenPurposePartSize3 = 0,
-                GenPurposePartSize4 = 0
+                GenPurposePartSize4 = 0,
+                BaseAlgoRef = this
             };
 
-            User = new MemoryRegion("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
+            User = new MemoryRegionV3("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
             // Boot regions exist only when their page count is non-zero; every later use of Boot1
             // or Boot2 must be guarded the same way.
             if (NumBoot1Pages != 0)
@@ -150,11 +150,11 @@ namespace Emmc450
             // The init-card step must stay at index 0, because the partition step is handed
             // PreRegionOperations[0] to run again after its own power cycle.
             PreRegionOperations.Add(new EmmcInitCardOperation(SdApi, Parameters, EmmcEcsd));
-            PreRegionOperations.Add(new EmmcAlgo450PrintEcsd(SdApi, Parameters, EmmcEcsd));
+            PreRegionOperations.Add(new EmmcAlgo450ReadEcsd(SdApi, Parameters, EmmcEcsd));
             PreRegionOperations.Add(new EmmcIdCheckOperation(SdApi, Parameters, EmmcEcsd));
             // Erase runs after the ID check and before any eCSD configuration, so a device with
             // the wrong identity is never erased.
-            PreRegionOperations.Add(new EmmcEraseOperation(SdApi, Parameters, EmmcEcsd, EraseMethod));
+            PreRegionOperations.Add(new EmmcEraseOperationFull(SdApi, Parameters, EmmcEcsd, EraseMethod));
             // Takes PowerDown and PowerUp so it can power-cycle the device once the partition
             // settings are written.
             PreRegionOperations.Add(new Emmc450Ecsd52_136_156PartitionConfigNoEnhancement(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]));
@@ -197,10 +197,10 @@ namespace Emmc450
         /// </summary>
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            Sd.BasicSdDriver.Logger.Info(" Validation 4.51 + extra CRC ");
+            SdFpgaDesign.Logger.Info(" Validation 4.51 + extra CRC ");
             bool retVal = false;
 
-            if (EcsdJobOperation == eMMC.EcsdJobOperation.InvalidType)
+            if (EcsdJobOperation == eMMC.EcsdJobOperation._Default)
             {
                 errors.Add(new DriverValidationError(112, "eCSD operation setting - please select a valid Processing type for this job."));
                 retVal = true;
