@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using AlbeRo.Logger;
 using AlbeRo.Viper.DriverBase.Driver;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoFoundation;
@@ -38,6 +39,8 @@ namespace eMMC
         EMMC_VERSION_4_5_1 = Version451,
         VERSION_451 = Version451,
         eMMCVersion451 = Version451,
+        EmmcSpecVersion450 = Version450,
+        EmmcSpecVersion451 = Version451,
     }
 
     public enum eMmcDriverValidationError : uint
@@ -53,6 +56,7 @@ namespace eMMC
         EXT_CSD_11_REALISTIC_ERASE,
         TRIM,
         EraseWithTrimEnableAndPurge,
+        ZeroOut,
     }
 
     public enum SdDataWidth
@@ -130,6 +134,10 @@ namespace eMMC
         public int HighCapEraseUnitSize { get; set; }
         public byte WriteReliabilitySettingDefaultValue { get; set; }
         public int InterfaceDriveStrength { get; set; }
+        /// <summary>Socket signals the algo uses.</summary>
+        public string[] PinResourceFilter { get; set; }
+        /// <summary>The site can switch the socket's supply off and on again.</summary>
+        public bool IsPowerCyclingSupported { get; set; } = true;
         public EmmcAlgo BaseAlgoRef { get; set; }
         /// <summary>CMD3/CMD7/CMD13 argument: the relative card address in bits 31-16.</summary>
         public uint Rca { get; set; } = 0x00010000;
@@ -145,6 +153,7 @@ namespace eMMC
     /// <summary>Base of the eMMC algos: device data, settings, regions and operation lists.</summary>
     public abstract class EmmcAlgo
     {
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         public const int KiloByte = 1024;
         public const int MegaByte = 1024 * KiloByte;
         public const int MinimumProgrammingPageSize4K = 4 * KiloByte;
@@ -194,6 +203,10 @@ namespace eMMC
         public bool SimulateDevice { get; set; }
         public int DutId { get; set; }
         public int InterfaceDriveStrength { get; set; }
+        /// <summary>Socket signals the algo uses.</summary>
+        public string[] PinResourceFilter { get; set; }
+        /// <summary>The site can switch the socket's supply off and on again.</summary>
+        public bool IsPowerCyclingSupported { get; set; } = true;
 
         /// <summary>
         /// The TurboBoost (double speed) licence. The licence server is not part of this site, so
@@ -215,7 +228,8 @@ namespace eMMC
         public EmmcGeneralUser2MemoryRegion GeneralUser2 { get; set; }
         public EmmcGeneralUser3MemoryRegion GeneralUser3 { get; set; }
         public EmmcGeneralUser4MemoryRegion GeneralUser4 { get; set; }
-        public Collection<MemoryRegionV3> MemoryRegions { get; } = new Collection<MemoryRegionV3>();
+        /// <summary>A region learns the size of the host's image for it when it joins this list.</summary>
+        public Collection<MemoryRegionV3> MemoryRegions { get; }
         /// <summary>The host's image, set before Validate.</summary>
         public Collection<MemoryRange> MemoryRanges { get; set; } = new Collection<MemoryRange>();
 
@@ -232,6 +246,27 @@ namespace eMMC
         public long ActualImageSizesGeneralUser2 { get; set; }
         public long ActualImageSizesGeneralUser3 { get; set; }
         public long ActualImageSizesGeneralUser4 { get; set; }
+
+        protected EmmcAlgo()
+        {
+            MemoryRegions = new RegionList(this);
+        }
+
+        private class RegionList : Collection<MemoryRegionV3>
+        {
+            private readonly EmmcAlgo _algo;
+
+            public RegionList(EmmcAlgo algo)
+            {
+                _algo = algo;
+            }
+
+            protected override void InsertItem(int index, MemoryRegionV3 region)
+            {
+                region.ImageSize = ImagePages(region, _algo.MemoryRanges, region.SliceSizeBytes);
+                base.InsertItem(index, region);
+            }
+        }
 
         public abstract void Init();
         public abstract bool Validate(ref Collection<DriverValidationError> errors);
@@ -282,14 +317,16 @@ namespace eMMC
         public bool StoreCurrentImageSizes(Collection<MemoryRange> ranges, int pageSize)
         {
             foreach (var region in MemoryRegions)
-                region.ImageSize = ranges.Where(r => r.RegionName == region.Name)
-                    .Select(r => r.StartSlice + Pages(r.Data.Length, pageSize)).DefaultIfEmpty(0).Max();
+                region.ImageSize = ImagePages(region, ranges, pageSize);
             ActualImageSizesGeneralUser1 = GeneralUser1?.ImageSize ?? 0;
             ActualImageSizesGeneralUser2 = GeneralUser2?.ImageSize ?? 0;
             ActualImageSizesGeneralUser3 = GeneralUser3?.ImageSize ?? 0;
             ActualImageSizesGeneralUser4 = GeneralUser4?.ImageSize ?? 0;
             return false;
         }
+
+        private static long ImagePages(MemoryRegionV3 region, Collection<MemoryRange> ranges, int pageSize) =>
+            ranges.Where(r => r.RegionName == region.Name).Select(r => r.StartSlice + Pages(r.Data.Length, pageSize)).DefaultIfEmpty(0).Max();
 
         private static long Pages(long bytes, int pageSize) => (bytes + pageSize - 1) / pageSize;
 

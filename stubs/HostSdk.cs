@@ -137,6 +137,8 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         InvalidAccessRegisterSetting = VenusParameterRunTimeValueInvalid,
         SdInvalidCardState = VenusParameterRunTimeValueInvalid,
         InvalidEcsdSetting = VenusParameterOutOfRange,
+        FailVerificationCrcMistmatch = 100,
+        FailBecauseDeviceWindowed,
     }
 }
 
@@ -174,6 +176,7 @@ namespace AlgoFoundation
         Calibration = 4,
         ReleaseBuild = 8,
         ManualAndReadOnly = 16,
+        NoProgrammingRequired = 32,
         ReadWrite = ReleaseBuild,
         ReadOnly = ManualAndReadOnly,
     }

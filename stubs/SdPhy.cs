@@ -40,6 +40,9 @@ namespace SdPhy
         void SetCrcLoadValue(uint value, DutCrcMode mode);
         /// <summary>CRC32 over the data clocked through the CRC register since it was loaded.</summary>
         uint GetCrcResultRegisterValue();
+
+        /// <summary>Drives one of the site's debug outputs.</summary>
+        void SetDebugPin(string pin, bool level);
     }
 
     /// <summary>A command's response: ResponseData[0] holds card status bits 7-0, [3] bits 31-24.</summary>
@@ -81,6 +84,8 @@ namespace SdPhy
         R1_Type = R1,
         R1Resp = R1,
         R1BResp = R1b,
+        Response1 = R1,
+        Response1b = R1b,
     }
 
     public enum SdVoltage
@@ -91,6 +96,7 @@ namespace SdPhy
         VoltageType3p3V = Voltage_3V3,
         Voltage270To360V = Voltage_3V3,
         Voltage160To195V = V18,
+        Fmmc18 = V18,
     }
 
     public enum SdClock
@@ -101,6 +107,8 @@ namespace SdPhy
         Clock26MHz,
         Clock50Mhz,
         Clock25Mhz,
+        Clock45MHZ,
+        Clock22MHZ,
     }
 
     public enum DutCrcMode

@@ -310,6 +310,11 @@ namespace SdPhy
         }
 
         public uint GetCrcResultRegisterValue() => _crc;
+
+        /// <summary>Levels of the site's debug outputs.</summary>
+        public Dictionary<string, bool> DebugPins { get; } = new Dictionary<string, bool>();
+
+        public void SetDebugPin(string pin, bool level) => DebugPins[pin] = level;
     }
 
     public static class Crc32

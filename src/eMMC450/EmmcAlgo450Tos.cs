@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Emmc450;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
 using Emmc250;
 using AlgoFoundation;
@@ -91,7 +91,7 @@ namespace Emmc450
             {
                 SdHc                        = SdHc,
                 PageSize                    = PageSize,
-                DataWidth                   = DataWidth,
+                DataWidth                   = (SdDataWidth)DataWidth,
                 DataMode                    = DataMode,
                 ClockSpeed                  = ClockSpeed,
                 InitTimeoutMs               = InitTimeoutMs,
@@ -266,9 +266,9 @@ namespace Emmc450
                 Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 //Skip EXT_CSD read, because the device is in boot partition configuration, hence no need for EXT_CSD read.
 
-                Parameters.JobType = EcsdJobOperation.NotPresentEmmcOperation;
+                Parameters.JobType = EcsdJobOperation._Default;
                 // Read and load-from-master differ only in LoadType; both skip the ECSD job.
-                Parameters.LoadType = LoadOperationFlag.ReadOp; //Override enum
+                Parameters.LoadType = LoadOperationFlag.ReadToDevice; //Override enum
 
                 retVal = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
@@ -276,8 +276,8 @@ namespace Emmc450
             {
                 Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
                 //Skip EXT_CSD read, because the device is in boot partition configuration, hence no need for EXT_CSD read.
-                Parameters.JobType = EcsdJobOperation.NotPresentEmmcOperation;
-                Parameters.LoadType = LoadOperationFlag.LoadFromMaster; //Override enum
+                Parameters.JobType = EcsdJobOperation._Default;
+                Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings; //Override enum
 
                 retVal = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }

@@ -1,9 +1,10 @@
 using System;
 using System.Linq;
 using AlgoFoundation;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
+using SdPhy;
 using ViperExceptions;
 
 namespace Emmc450
@@ -19,7 +20,7 @@ namespace Emmc450
         /// Read operation for the User area. Before its first range it runs a check readout once,
         /// so that later checksum results are reliable.
         /// </summary>
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         private readonly ISdApi _api;
         private readonly EmmcParameters _parms;
         private IMemoryRegion _currentRegion;

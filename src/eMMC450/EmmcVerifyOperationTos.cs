@@ -1,9 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
+using SdPhy;
 using ViperExceptions;
 
 
@@ -15,7 +16,7 @@ namespace Emmc450
     [Serializable]
     public class EmmcVerifyOperationTos : IConsumeDataV3
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Instance to driver algo parameters.
