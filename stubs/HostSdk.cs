@@ -139,6 +139,16 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         InvalidEcsdSetting = VenusParameterOutOfRange,
         FailVerificationCrcMistmatch = 100,
         FailBecauseDeviceWindowed,
+        SdProgamrOperationFailed,
+        OperationUnsupported = VenusParameterRunTimeValueInvalid,
+        PartitionNotSupported = VenusParameterRunTimeValueInvalid,
+        TimeoutError = VenusDataCouldNotBeProcessed,
+        PackedCommandFailed = VenusDataWriteReadMismatch,
+        OutOfRangeOrInvalidLocation = VenusParameterOutOfRange,
+        UnsupportedFeature = VenusParameterRunTimeValueInvalid,
+        EmmcCardSettingCanNotBeDone = VenusParameterRunTimeValueInvalid,
+        InvalidResponse = VenusDataCouldNotBeProcessed,
+        DeviceInvalidMultBlockRead = VenusDataWriteReadMismatch,
     }
 }
 
@@ -177,14 +187,21 @@ namespace AlgoFoundation
         ReleaseBuild = 8,
         ManualAndReadOnly = 16,
         NoProgrammingRequired = 32,
+        Augmentor_800 = 64,
         ReadWrite = ReleaseBuild,
         ReadOnly = ManualAndReadOnly,
+        ReadWriteLocalAccess = ReleaseBuild,
+        ReadOnlyLocalAccess = ReleaseBuild,
+        ReadOnlyGuiAccess = ManualAndReadOnly,
+        Any = ReleaseBuild,
+        Default = ReleaseBuild,
     }
 
     public enum ConfigurationPresentation
     {
         Default,
         Hex,
+        Hexadecimal = Hex,
     }
 
     /// <summary>Marks a property the host shows and sets as a job setting.</summary>

@@ -86,6 +86,7 @@ namespace SdPhy
         R1BResp = R1b,
         Response1 = R1,
         Response1b = R1b,
+        R1B = R1b,
     }
 
     public enum SdVoltage

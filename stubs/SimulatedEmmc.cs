@@ -49,6 +49,7 @@ namespace SdPhy
             Ecsd[221] = (byte)part.HighCapWriteProtGroupeSize;
             Ecsd[224] = (byte)part.HighCapEraseUnitSize;
             Ecsd[226] = (byte)(part.NumBoot1Pages / 256);
+            BitConverter.GetBytes(1024).CopyTo(Ecsd, 249);
         }
 
         [JsonConstructor]
@@ -216,6 +217,8 @@ namespace SdPhy
             if (index == 156 && next != 0 && (Ecsd[160] & 2) == 0)
                 return false;
             if ((index == 52 || index == 53) && next != 0 && (Ecsd[160] & 4) == 0)
+                return false;
+            if (index == 33 && BitConverter.ToUInt32(Ecsd, 249) == 0)
                 return false;
             if (index == 179 && (next & 7) != 0 && PartitionBlocks(next & 7) == 0)
                 return false;

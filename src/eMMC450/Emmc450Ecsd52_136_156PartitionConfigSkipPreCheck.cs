@@ -5,8 +5,8 @@ namespace Emmc450
     using System.ComponentModel;
     using System.Runtime.InteropServices;
     using AlgoFoundation;
-    using DataIO.Logger;
-    using DataIO.Viper.DriverInterface.Driver;
+    using AlbeRo.Logger;
+    using AlbeRo.Viper.DriverInterface.Driver;
     using eMMC;
     using SdPhy;
     using ViperExceptions;
@@ -43,7 +43,7 @@ namespace Emmc450
         /// <summary>
         /// This logger is static and is shared by all instances of this class.
         /// </summary>
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// eCSD [160] is R. it has the supported eMMC partions features as a flag, Mask 0x07 = All supported.
@@ -522,14 +522,14 @@ namespace Emmc450
             switch (_parms.JobType)
             {
                 // A disabled job only logs a message and never touches the device.
-                case EcsdJobOperation.Disable_Op:
+                case EcsdJobOperation.Ignore:
                     {
                         // Do not include algo call.
                         Logger.Info("   DUT{0} - IGNORE all Partition Setup - operation is NOT enabled", _parms.DutId);
                     }
 
                     break;
-                case EcsdJobOperation.Enable_Op:
+                case EcsdJobOperation.Program:
                     {
                         // All three low bits of eCSD[160] must be set, meaning the device supports
                         // partitioning, enhanced attributes and extended attributes. A device with
@@ -585,7 +585,7 @@ namespace Emmc450
                     }
 
                     break;
-                case EcsdJobOperation.Verify_Op:
+                case EcsdJobOperation.Verify:
                     {
                         // Verify compares the current eCSD buffer against the configured
                         // properties without writing anything. Any mismatch, including the
@@ -594,11 +594,11 @@ namespace Emmc450
                     }
 
                     break;
-                case EcsdJobOperation.Force_Op:
+                case EcsdJobOperation.Load:
                     {
                         // Only the SerialNumber load type reads the device back. Force_Op with any
                         // other load type does nothing.
-                        if (_parms.LoadType == LoadOperationFlag.SerialNumber)
+                        if (_parms.LoadType == LoadOperationFlag.QC)
                         {
                             // Read the partition settings from the device and check whether the operation is enabled.
                             bool enableFlag = false;
@@ -1147,7 +1147,7 @@ namespace Emmc450
             _api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.None);
 
             // start a bus transaction to read the eCSD Data
-            CommandStatus csReply = _api.ReadDataEcsd(1, 512, _emmcEcsd.EcsdTempData, _parms.BusyTimeoutMs);
+            SdApiResponse csReply = _api.ReadDataEcsd(1, 512, _emmcEcsd.EcsdTempData, _parms.BusyTimeoutMs);
 
             if (csReply.Fail)
             {

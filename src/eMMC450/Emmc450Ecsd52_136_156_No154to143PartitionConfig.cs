@@ -127,11 +127,11 @@ namespace Emmc450
 
             switch (_parms.JobType)
             {
-                case EcsdJobOperation.Read:
+                case EcsdJobOperation.Ignore:
                     Logger.Info("   DUT{0} - IGNORE all Partition Setup - operation is NOT enabled", _parms.DutId);
                     break;
 
-                case EcsdJobOperation.SetAndProgram:
+                case EcsdJobOperation.Program:
                     // All three low bits of eCSD[160] must be set. If any partition feature is
                     // missing, the job stops before any CMD6 is sent.
                     if( (_emmcEcsd.EcsdData[160] & ECsd160PartitionSupportMask) != ECsd160PartitionSupportMask)
@@ -188,8 +188,8 @@ namespace Emmc450
                     VerifyPartitionSettings(_emmcEcsd.EcsdData);
                     break;
 
-                case EcsdJobOperation.Verification:
-                    if(_parms.LoadType == LoadOperationFlag.load)
+                case EcsdJobOperation.Load:
+                    if(_parms.LoadType == LoadOperationFlag.QC)
                     {
                         bool changed = false;
 
@@ -557,8 +557,8 @@ namespace Emmc450
         //**********************************************************************************
         private void SetPartCompleted()
         {
-            // Index 0x9B = 155, in mode 01.
-            uint CmdArg = 0x019B0000; // Partition Setting Completed;
+            // Index 0x9B = 155, in mode 01, value 0x01.
+            uint CmdArg = 0x019B0100; // Partition Setting Completed;
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CmdArg, SdResponseType.R1b);
 
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))

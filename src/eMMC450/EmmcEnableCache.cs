@@ -19,7 +19,7 @@ namespace Emmc450
         /// Created at class load and is ready to go by the time the first
         /// instance is being constructed.
         /// </summary>
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         #endregion
 
