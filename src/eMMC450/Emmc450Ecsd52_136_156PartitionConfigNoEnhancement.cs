@@ -14,9 +14,9 @@ using AlbeRo.Viper.DriverInterface.Driver;
 namespace Emmc450
 {
     /// <summary>
-    /// Job step for the partition registers eCSD[53:52] and eCSD[156:136]. In Normal load mode it
-    /// reads the current layout into the job. On Erase it writes the planned layout, sets the
-    /// completion flag, power-cycles and verifies. On VerifyErase it only verifies.
+    /// Job step for the partition registers eCSD[53:52] and eCSD[156:136]. In QC load mode it
+    /// reads the current layout into the job. On Program it writes the planned layout, sets the
+    /// completion flag, power-cycles and verifies. On Verify it only verifies.
     /// </summary>
     [Serializable]
     public class Emmc450Ecsd52_136_156PartitionConfigNoEnhancement : IRun, IOperation
@@ -61,7 +61,7 @@ namespace Emmc450
 
         /// <summary>
         /// ENH_SIZE_MULT, eCSD[142:140]. It has no Configurable attribute, so it is not set from
-        /// the job editor. Normal load mode fills it from the device, and it feeds the Validate
+        /// the job editor. QC load mode fills it from the device, and it feeds the Validate
         /// size checks and the user-area writes in SetupPartition.
         /// </summary>
         public uint EnhUserDataAreaSize { get; set; }
@@ -382,7 +382,7 @@ namespace Emmc450
 
         public void Run()
         {
-            // JobType selects the device phase. Only NotSet falls through to the load-mode
+            // JobType selects the device phase. Only Load falls through to the load-mode
             // handling below. Every other value returns from inside the switch.
             switch (_parms.JobType)
             {
@@ -452,7 +452,7 @@ namespace Emmc450
                     return;
             }
 
-            // Normal load mode reads the device's current layout into the job settings. The step
+            // QC load mode reads the device's current layout into the job settings. The step
             // is enabled only if any partition feature or the completion flag is already set.
             if (_parms.LoadType == LoadOperationFlag.QC)
             {

@@ -3,13 +3,13 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
 using SdPhy;
 using AlgoFoundation;
 using ViperExceptions;
-using DataIO.Viper.DriverBase;
-using DataIO.Logger;
+using AlbeRo.Viper.DriverBase;
+using AlbeRo.Logger;
 
 namespace Emmc450
 {
@@ -136,7 +136,7 @@ namespace Emmc450
             NotifyDevice0x1
         }
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private readonly ISdApi _api;    
         private readonly EmmcParameters _parms;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using AlgoFoundation;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using Emmc450;
 using ViperExceptions;
 using eMMC;
@@ -22,7 +22,7 @@ namespace Emmc450
         /// This logger is shared by all instances. Each message carries the DUT id, so output from
         /// different devices can be told apart.
         /// </summary>
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// eCSD[160] PARTITIONING_SUPPORT

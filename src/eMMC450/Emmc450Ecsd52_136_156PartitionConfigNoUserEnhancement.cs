@@ -1,20 +1,19 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using SdPhy;
 using ViperExceptions;
 using AlgoFoundation;
 using eMMC;
-using DataIO.LumenX.Utilities;
 
 namespace Emmc450
 {
     [Serializable]
     public class Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement : IRun, IOperation
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// All three eCSD[160] feature bits must be present for the write path to go on.

@@ -596,7 +596,7 @@ namespace Emmc450
                     break;
                 case EcsdJobOperation.Load:
                     {
-                        // Only the SerialNumber load type reads the device back. Force_Op with any
+                        // Only the QC load type reads the device back. Load with any
                         // other load type does nothing.
                         if (_parms.LoadType == LoadOperationFlag.QC)
                         {

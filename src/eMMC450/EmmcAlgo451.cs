@@ -148,7 +148,7 @@ namespace Emmc450
                                                                   this.BlankState, this.MinimumProgrammingPageSize, false, 0);
 
             ////   6. Finally adding the Memory Regions to the base class public variable inorder to activate the region for the Driver
-            //     LumenX GUI
+            //     GUI
             this.MemoryRegions.Add(this.User);
             // Regions are added in this order, and that is the order they appear in the region
             // list.
@@ -300,7 +300,7 @@ namespace Emmc450
                 // Here the Algo is toggled into READ mode. This is utilized in a scenario where a 2nd master is reading files from the
                 // slave device directly without affecting system setup.
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
-                // Both commands put the job into ReadMode1F. They differ only in LoadType, which
+                // Both commands put the job into _Default. They differ only in LoadType, which
                 // decides how the operations treat the load.
                 this.Parameters.JobType = EcsdJobOperation._Default;
                 this.Parameters.LoadType = LoadOperationFlag.ReadToDevice;
@@ -315,12 +315,12 @@ namespace Emmc450
 
             // Label: algo_lfm
             // Description: This command is used configure the algo into Load from Master (LFM) mode in order decode proper load start offset within boot
-            // partition 1. The driver's LumenX GUI 'load' command will read out and present the correct buffer content and not from boot area used. 
+            // partition 1. The driver's GUI 'load' command will read out and present the correct buffer content and not from boot area used. 
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
                 this.Parameters.JobType = EcsdJobOperation._Default;
-                // LoadFmtLfm selects the load-from-master handling described above, instead of
+                // ReadToMasterSettings selects the load-from-master handling described above, instead of
                 // disabling the algo.
                 this.Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
                 result = this.HandDownStringCommand(cmd,

@@ -125,7 +125,7 @@ namespace Emmc450
                                                          this.BlankState, this.MinimumProgrammingPageSize, false, 0);
             }
 
-            ////   6. Finally adding the Memory Regions to the base class public variable inorder to activate the region for the Driver LumenX GUI
+            ////   6. Finally adding the Memory Regions to the base class public variable inorder to activate the region for the Driver GUI
             this.MemoryRegions.Add(this.User);
             // Only the user and boot regions are registered here, so no general user partitions
             // are offered for this device.
@@ -249,7 +249,7 @@ namespace Emmc450
                 // Here the Algo is toggled into READ mode. This is utilized in a scenario where a 2nd master is reading files from the
                 // slave device directly without affecting system setup.
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
-                // ReadMode1F with AlgoDisable sets the algo up for read-only access by a second
+                // _Default with ReadToDevice sets the algo up for read-only access by a second
                 // master.
                 this.Parameters.JobType = EcsdJobOperation._Default;
                 this.Parameters.LoadType = LoadOperationFlag.ReadToDevice;
@@ -264,12 +264,12 @@ namespace Emmc450
 
             // Label: algo_lfm
             // Description: This command is used configure the algo into Load from Master (LFM) mode in order decode proper load start offset within boot
-            // partition 1. The driver's LumenX GUI 'load' command will read out and present the correct buffer content and not from boot area used. 
+            // partition 1. The driver's GUI 'load' command will read out and present the correct buffer content and not from boot area used. 
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
                 this.Parameters.JobType = EcsdJobOperation._Default;
-                // LoadFmtLfm differs from algo_read only in LoadType.
+                // ReadToMasterSettings differs from algo_read only in LoadType.
                 this.Parameters.LoadType = LoadOperationFlag.ReadToMasterSettings;
                 result = this.HandDownStringCommand(cmd,
                     this.PreRegionOperations,

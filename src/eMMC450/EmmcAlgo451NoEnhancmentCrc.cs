@@ -68,7 +68,7 @@ namespace Emmc450
             DataMode = SdDataMode.Sdr;
             ClockSpeed = SdClock.Clock26MHz;
 
-            // Starts as InvalidType so Validate rejects the job until a processing type has been
+            // Starts as _Default so Validate rejects the job until a processing type has been
             // chosen.
             EcsdJobOperation = eMMC.EcsdJobOperation._Default;
 
