@@ -35,7 +35,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         /// <summary>What the read operations produced, per region name.</summary>
         public Dictionary<string, byte[]> ReadBack { get; } = new Dictionary<string, byte[]>();
 
-        /// <summary>The host's image for a region, given before Init.</summary>
+        /// <summary>The host's image for a region, given before Validate.</summary>
         public void AddImage(string regionName, byte[] data, long startSlice = 0) =>
             Algo.MemoryRanges.Add(new MemoryRange(regionName, startSlice, data));
 

@@ -23,6 +23,7 @@ namespace Emmc450
         private EmmcEcsdAndCo _emmcEcsd;
         private byte _bootMask;
         private string _bootName;
+        private MemoryRegionV3 _bootRegion;
 
         public Emmc450Ecsd220BootDataWriteReliability(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, MemoryRegionV3 bootRegion)
         {
@@ -31,7 +32,8 @@ namespace Emmc450
             _emmcEcsd = emmcEcsd;
             _bootMask = (byte)(bootRegion is EmmcBoot2MemoryRegion ? 0x02 : 0x01);
             _bootName = bootRegion.Name;
-            // Init adds this step only for a boot partition that carries an image.
+            _bootRegion = bootRegion;
+            // On by default; Run acts only while the boot partition carries an image.
             Enabled = true;
         }
 
@@ -49,6 +51,10 @@ namespace Emmc450
 
         public void Run()
         {
+            // The image size is known once the host has loaded the image, which may be after Init.
+            if (_bootRegion.ImageSize == 0)
+                return;
+
             switch (_parms.JobType)
             {
                 case EcsdJobOperation.Ignore:

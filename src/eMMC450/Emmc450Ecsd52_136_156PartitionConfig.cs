@@ -90,6 +90,10 @@ public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
                   CategoryName ="Enhanced User Data Area setup -", Presentation = ConfigurationPresentation.Hex)]
     public uint EnhUserDataStartAddress { get; set; }
 
+    [Configurable("eCSD[142:140] - Enhanced user data area size - ENH_SIZE_MULT (R/W)",
+                  ConfigurationAccess.ReleaseBuild,
+                  Info = "eCSD[142:140] - Enhanced User Data Area Size = value * eCSD[221] * eCSD[224] * 512kByte ",
+                  CategoryName = "Enhanced User Data Area setup -", Presentation = ConfigurationPresentation.Hex)]
     public uint EnhUserDataAreaSize { get; set; }
 
     [Configurable("eCSD[156] - Bit 0: Enhanced attribute in User Data Area - ENH_USR (R/W)",

@@ -386,9 +386,10 @@ namespace Emmc450
             // Enhanced User Data Area
             long enhUserDataAreaSize = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
 
-            // The start address, attribute and completion checks only apply when an enhanced area
-            // is requested. With size zero, the else branch requires the start address and
-            // attribute to be left at their defaults.
+            // The start address and attribute checks only apply when an enhanced area is
+            // requested (the completion check also applies to any GPP size, further below). With
+            // size zero, the else branch requires the start address and attribute to be left at
+            // their defaults.
             if (enhUserDataAreaSize != 0)
             {
                 // Calculate Enhanced User Data Area Size to exceed the number of user pages from
@@ -517,7 +518,7 @@ namespace Emmc450
 
                 if (genPurposePartitionSize2 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1,
+                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1 + 3,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}", genPurposePartitionSize2, _parms.NumUserPages)));
                     hasErrors = true;
                 }
@@ -555,7 +556,7 @@ namespace Emmc450
 
                 if (genPurposePartitionSize3 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1,
+                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1 + 6,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}", genPurposePartitionSize3, _parms.NumUserPages)));
                     hasErrors = true;
                 }
@@ -592,7 +593,7 @@ namespace Emmc450
 
                 if (genPurposePartitionSize4 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1,
+                    errors.Add(new DriverValidationError((int)SdCmd6ParamMask.GeneralPurposePartitionSize1 + 9,
                         string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}", genPurposePartitionSize4, _parms.NumUserPages)));
                     hasErrors = true;
                 }
@@ -632,6 +633,16 @@ namespace Emmc450
             {
                 // Setup the size for user data partition later on for python PRQs
                 _parms.UsableUserPartitionSize = _parms.NumUserPages - genPurposePartitionSizeAll;
+            }
+
+            // Run always sets the completion flag, so any partition size needs it selected (the
+            // enhanced-area branch above reports it for the enhanced user area).
+            if ((enhUserDataAreaSize == 0) && (genPurposePartitionSize1 + genPurposePartitionSize2 + genPurposePartitionSize3 + genPurposePartitionSize4 != 0) &&
+                (SfValuePartCompleted.Default == PartSettingCompleted))
+            {
+                errors.Add(new DriverValidationError((int)EmmcRegLocations.Ecsd155,
+                    string.Format("eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' ")));
+                hasErrors = true;
             }
 
             // if partitioning operation is not enable
@@ -751,6 +762,9 @@ namespace Emmc450
                 chipGppSize1, chipGppSize2, chipGppSize3, chipGppSize4);
             Console.WriteLine("DUT{0}  - From device  - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X}", _parms.DutId, _emmcEcsd.EcsdData[(UInt32)EmmcRegLocations.Ecsd52], _emmcEcsd.EcsdData[(UInt32)EmmcRegLocations.Ecsd53]);
 
+            // The enhanced attributes of the job, as the eCSD[156] bits 4:0.
+            byte chipEnhAttrib = (byte)((byte)EnhUSerAttr + (byte)EnhGpp1Attr + (byte)EnhGpp2Attr + (byte)EnhGpp3Attr + (byte)EnhGpp4Attr);
+
             // check regsiter from device with job settings
             if (GenPurposePartition1Size != (uint)chipGppSize1) return false;
             if (GenPurposePartition2Size != (uint)chipGppSize2) return false;
@@ -760,6 +774,8 @@ namespace Emmc450
             if ((_emmcEcsd.EcsdData[(UInt32)EmmcRegLocations.Ecsd52] != chipExtAttribGpp12) ||
                  (_emmcEcsd.EcsdData[(UInt32)EmmcRegLocations.Ecsd53] != chipExtAttribGpp34))
                 return false;
+
+            if ((_emmcEcsd.EcsdData[(UInt32)EmmcRegLocations.Ecsd156] & ECsd156PartitionAttributeMask) != chipEnhAttrib) return false;
 
             if (PartSettingCompleted != (SfValuePartCompleted)chipEnhComplete) return false;
 

@@ -572,7 +572,7 @@ namespace Emmc450
 
                 if (gppSize2 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition1,
+                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition2,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize2, _parms.NumUserPages)));
                     erroronly = true;
@@ -609,7 +609,7 @@ namespace Emmc450
 
                 if (gppSize3 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition1,
+                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition3,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize3, _parms.NumUserPages)));
                     erroronly = true;
@@ -647,8 +647,8 @@ namespace Emmc450
 
                 if (gppSize4 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition1,
-                        string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}",
+                    errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition4,
+                        string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize4, _parms.NumUserPages)));
                     erroronly = true;
                 }
@@ -691,6 +691,15 @@ namespace Emmc450
                 _parms.UsableUserPartitionSize = _parms.NumUserPages - size;
             }
             //END Combination
+
+            // Run always sets the completion flag, so any partition size needs it selected (the
+            // enhanced-area branch above reports it for the enhanced user area).
+            if (enhUserDataAreaSizeInBytes == 0 && gppSize + gppSize2 + gppSize3 + gppSize4 != 0 && PartSettingCompleted == SfValuePartCompleted.Default)
+            {
+                errors.Add(new DriverValidationError((int)SettingIds.Partition155Attributes,
+                    string.Format("eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' ")));
+                erroronly = true;
+            }
 
             if (!(Enabled))
             {

@@ -768,6 +768,11 @@ namespace Emmc450
                 return false;
             }
 
+            if (btupAttrGpp2 != jobAttrGpp)
+            {
+                return false;
+            }
+
             if ((byte)PartSettingCompleted != btupAttrCompleet)
             { 
                 return false;

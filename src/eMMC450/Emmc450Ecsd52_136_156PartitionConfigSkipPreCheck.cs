@@ -779,7 +779,7 @@ namespace Emmc450
             {
                 if (hccapGpp2 > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError(143, string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp2, _parms.NumUserPages)));
+                    errors.Add(new DriverValidationError(146, string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp2, _parms.NumUserPages)));
                     isValid = true;
                 }
 

@@ -111,8 +111,10 @@ namespace eMMC450
         /// </summary>
         private void SelectRpmb(bool enable)
         {
-            const uint cmd6Enable = (uint)0x01B30100;
-            const uint cmd6Disable = (uint)0x02B30000;
+            // eCSD[179] PARTITION_ACCESS (bits 2:0): set bits 0x3 selects RPMB, clearing them
+            // selects the user area again.
+            const uint cmd6Enable = (uint)0x01B30300;
+            const uint cmd6Disable = (uint)0x02B30700;
             SdResponse response;
             uint arg;
 

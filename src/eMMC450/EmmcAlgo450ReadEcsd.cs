@@ -9,8 +9,8 @@ using ViperExceptions;
 namespace Emmc450
 {
     /// <summary>
-    /// Reads the 512-byte extended CSD into the shared buffer and, for default jobs, writes it to
-    /// the log.
+    /// Reads the 512-byte extended CSD into the shared buffer and, for default jobs with printing
+    /// enabled, writes it to the log.
     /// </summary>
     [Serializable]
     public class EmmcAlgo450ReadEcsd : IRun, IOperation
@@ -54,9 +54,9 @@ namespace Emmc450
                 var resp = _api.ReadDataEcsd(1, 512, _EmmcEcsd.EcsdData, _parms.BusyTimeoutMs);
                 if (resp.Fail)
                     throw new ViperException(ErrorCodes.CommandFailed, $"DUT{_parms.DutId}: CMD8 - Read eCSD - Response value: {resp.ResponseValue}.");
-                // Only default jobs log the registers, and both Put commands set JobType to
-                // default.
-                if (_parms.JobType == EcsdJobOperation._Default)
+                // Only default jobs log the registers, when printing is enabled; both Put commands
+                // set JobType to default.
+                if (_parms.JobType == EcsdJobOperation._Default && Enabled)
                     PrintExtCsd();
             }
         }

@@ -179,13 +179,13 @@ namespace Emmc450
             }
 
             PreRegionOperationsSet2.Add(new EmmcEcsd177_178_179BootConfig(SdApi, Parameters, EmmcEcsd));
-            // Write reliability for a boot partition is set up only when that partition exists and
-            // carries an image; the image size is the one known when Init runs.
-            if (Boot1 != null && Boot1.ImageSize != 0)
+            // Write reliability for each boot partition that exists; the step acts only when the
+            // partition carries an image at run time, as the image may be loaded after Init.
+            if (Boot1 != null)
             {
                 PreRegionOperationsSet2.Add(new Emmc450Ecsd220BootDataWriteReliability(SdApi, Parameters, EmmcEcsd, Boot1));
             }
-            if (Boot2 != null && Boot2.ImageSize != 0)
+            if (Boot2 != null)
             {
                 PreRegionOperationsSet2.Add(new Emmc450Ecsd220BootDataWriteReliability(SdApi, Parameters, EmmcEcsd, Boot2));
             }

@@ -186,7 +186,7 @@ namespace Emmc450
                 retVal = true;
             }
 
-            if ((EmmcVersion != eMMCVersionType.eMMCVersion451) && (EmmcVersion != eMMCVersionType.eMMCVersion451))
+            if ((EmmcVersion != eMMCVersionType.eMMCVersion450) && (EmmcVersion != eMMCVersionType.eMMCVersion451))
             {
                 errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 4.50/4.51"));
                 retVal = true;

@@ -195,7 +195,7 @@ namespace Emmc450
 		public override bool Validate(ref Collection<DriverValidationError> errors)
 		{
 			bool valid = OverallValidate(ref errors);
-			if ((EmmcVersion != eMMCVersionType.VERSION_451) &&
+			if ((EmmcVersion != eMMCVersionType.VERSION_450) &&
 					(EmmcVersion != eMMCVersionType.VERSION_451))
 			{
 				errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 4.50/4.51"));

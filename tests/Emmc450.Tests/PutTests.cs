@@ -21,6 +21,7 @@ namespace Emmc450.Tests
             Assert.Equal(EcsdJobOperation._Default, host.Algo.Parameters.JobType);
             Assert.Equal(LoadOperationFlag.ReadToDevice, host.Algo.Parameters.LoadType);
 
+            host.Set("EmmcAlgo450ReadEcsd", "Enabled", "true");
             var console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);

@@ -43,6 +43,19 @@ namespace Emmc450.Tests
         }
 
         [Fact]
+        public void Boot1ImageLoadedAfterInitStillGetsWriteReliability()
+        {
+            var chip = new SimulatedEmmc(new EmmcAlgo450Tos());
+            var host = Host(chip, EcsdJobOperation.Program, false);
+            host.AddImage("Boot Area Partition 1", ProgramTests.Pattern(512, 8));
+
+            Assert.False(host.Validate());
+            host.Run();
+
+            Assert.Equal(0x01, chip.Ecsd[220]);
+        }
+
+        [Fact]
         public void ToshibaVerifyRefusesAChangedUserByte()
         {
             var chip = Programmed();
