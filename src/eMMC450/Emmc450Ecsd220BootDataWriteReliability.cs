@@ -22,7 +22,6 @@ namespace Emmc450
         private EmmcParameters _parms;
         private EmmcEcsdAndCo _emmcEcsd;
         private byte _bootMask;
-        private string _bootName;
         private MemoryRegionV3 _bootRegion;
 
         public Emmc450Ecsd220BootDataWriteReliability(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, MemoryRegionV3 bootRegion)
@@ -31,7 +30,6 @@ namespace Emmc450
             _parms = parms;
             _emmcEcsd = emmcEcsd;
             _bootMask = (byte)(bootRegion is EmmcBoot2MemoryRegion ? 0x02 : 0x01);
-            _bootName = bootRegion.Name;
             _bootRegion = bootRegion;
             // On by default; Run acts only while the boot partition carries an image.
             Enabled = true;
@@ -43,7 +41,7 @@ namespace Emmc450
             "To enable or disable the write reliability of the boot partition data")]
         public bool Enabled { get; set; }
 
-        public string Name => "eCSD[220] - Boot data write reliability - " + _bootName;
+        public string Name => "eCSD[220] - Boot data write reliability - " + _bootRegion.Name;
 
         public bool ModifiesDevice => true;
 
@@ -103,7 +101,7 @@ namespace Emmc450
             if ((ecsdData[220] & _bootMask) != _bootMask)
             {
                 throw new ViperException(ErrorCodes.VenusDataWriteReadMismatch,
-                    String.Format("eCSD[220] - {0} write reliability bit 0x{1:X} is not set - from eMMC 0x{2:X}", _bootName, _bootMask, ecsdData[220]));
+                    String.Format("eCSD[220] - {0} write reliability bit 0x{1:X} is not set - from eMMC 0x{2:X}", _bootRegion.Name, _bootMask, ecsdData[220]));
             }
         }
 
