@@ -494,7 +494,7 @@ namespace Emmc450
         /// </summary>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            bool success = false;
+            bool errorsFound = false;
 
             // Example: size 2, erase unit 1, WP group 4 gives 2 * 1024 * 1 * 4 = 8192. This value
             // is compared against NumUserPages. The product is computed in uint before it is
@@ -507,7 +507,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[143:140]: The Enhanced User Data Area Size exceeds limit - Set to {0} - Max Size {1} ",
                         EnhUserDataAreaSize, _parms.EnhUserDataAreaMaxSize)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 // The start address must be a whole multiple of one high-capacity unit. With erase
@@ -516,14 +516,14 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[139:136]: The Enhanced User Area Start Address is not aligned to High capacity memory - Start Address needs to be a multiple of High-Capacity-Memory-Block-Size: {0} ",
                         (1024L * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize))));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (EnhUserDataStartAddress > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[139:136]: The Enhanced User Area Start Address exceeds device limit - Start:{0} - Device Size:{1}",
                         EnhUserDataStartAddress, _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 // Start plus size must fit in NumUserPages. Checking the start alone (the test
@@ -532,7 +532,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[143:140] & eCSD[139:136]: The Enhanced User Area exceeds device limit - Start Page:{0} - Size in Pages:{1} - Device Size in Pages:{2} ",
                         EnhUserDataStartAddress, (EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize), _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 // A non-zero user-area size without the ENH_USR bit is rejected. Both must be set
@@ -540,7 +540,7 @@ namespace Emmc450
                 if (EnhUSerAttr == SfValueEnhUser.Default)
                 {
                     errors.Add(new DriverValidationError(159, "eCSD[156] - Bit 0: Enhanced attribute in User Data Area is not enabled - Please select 'Set Enhanced attribute in User Data Area' "));
-                    success = true;
+                    errorsFound = true;
                 }
 
             }
@@ -551,13 +551,13 @@ namespace Emmc450
                 if (EnhUserDataStartAddress != 0)
                 {
                     errors.Add(new DriverValidationError(139, "eCSD[139:136]: Enhanced User Data Area Size is zero - set the Enhanced User Area Start Address also to zero or set a size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (EnhUSerAttr != SfValueEnhUser.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] - Bit 0: Enhanced User Data Area Size is zero - set the Enhanced attribute in User Data Area also to default or set a size. "));
-                    success = true;
+                    errorsFound = true;
                 }
             }
 
@@ -570,7 +570,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(143, string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         bytesGenPart1, _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 // A partition may carry either the enhanced attribute or an extended attribute,
@@ -578,7 +578,7 @@ namespace Emmc450
                 if ((EnhGpp1Attr != SfValueEnhGpp1.Default) && (ExtGpp1Attr != SfValueExtGpp1.Default))
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[52] Bit 0-3 & eCSD[156] Bit 1: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 != 0)
@@ -590,7 +590,7 @@ namespace Emmc450
                     {
                         errors.Add(new DriverValidationError(143, string.Format("Data in General Purpose Partition 1 of 0x{0:X} pages exceeds the General Purpose Partition 1 size of 0x{1:X} pages",
                            _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, bytesGenPart1no2)));
-                        success = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -599,13 +599,13 @@ namespace Emmc450
                 if (EnhGpp1Attr != SfValueEnhGpp1.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 1: General Purpose User Partition 1 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp1Attr != SfValueExtGpp1.Default)
                 {
                     errors.Add(new DriverValidationError(52, "eCSD[52] Bit 0-3: General Purpose User Partition 1 Size is zero - set the Extended attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 // When data is loaded for a partition with no size, the step's Enabled state
@@ -616,7 +616,7 @@ namespace Emmc450
                     if (Enabled)
                     {
                         errors.Add(new DriverValidationError(143, "eCSD[145:143]]: General Purpose Partition 1 - No partition size has been set but data has been added to it."));
-                        success = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -632,13 +632,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(146, string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         bytesGenPart2, _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp2Attr != SfValueEnhGpp2.Default) && (ExtGpp2Attr != SfValueExtGpp2.Default))
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[52] Bit 4-7 & eCSD[156] Bit 2: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)
@@ -648,7 +648,7 @@ namespace Emmc450
                     {
                         errors.Add(new DriverValidationError(146, string.Format("Data in General Purpose Partition 2 of 0x{0:X} pages exceeds the General Purpose Partition 2 size of 0x{1:X} pages",
                            _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, bytesGenPart2no2)));
-                        success = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -657,13 +657,13 @@ namespace Emmc450
                 if (EnhGpp2Attr != SfValueEnhGpp2.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 2: General Purpose User Partition 2 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp2Attr != SfValueExtGpp2.Default)
                 {
                     errors.Add(new DriverValidationError(52, "eCSD[52] Bit 7-4: General Purpose User Partition 2 Size is zero - set the Extended attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)
@@ -671,7 +671,7 @@ namespace Emmc450
                     if (Enabled)
                     {
                         errors.Add(new DriverValidationError(146, "eCSD[148:146]]: General Purpose Partition 2 - No partition size has been set but data has been added to it."));
-                        success = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -687,13 +687,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(149, string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         bytesGenPart3, _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp3Attr != SfValueEnhGpp3.Default) && (ExtGpp3Attr != SfValueExtGpp3.Default))
                 {
                     errors.Add(new DriverValidationError(54, "eCSD[53] Bit 3-0 & eCSD[156] Bit 3: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)
@@ -703,7 +703,7 @@ namespace Emmc450
                     {
                         errors.Add(new DriverValidationError(149, string.Format("Data in General Purpose Partition 3 of 0x{0:X} pages exceeds the General Purpose Partition 3 size of 0x{1:X} pages",
                            _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, bytesGenPart3no2)));
-                        success = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -712,13 +712,13 @@ namespace Emmc450
                 if (EnhGpp3Attr != SfValueEnhGpp3.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 2: General Purpose User Partition 3 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp3Attr != SfValueExtGpp3.Default)
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[53] Bit 3-0: General Purpose User Partition 3 Size is zero - set the Extended attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)
@@ -726,7 +726,7 @@ namespace Emmc450
                     if (Enabled)
                     {
                         errors.Add(new DriverValidationError(149, "eCSD[151:149]: General Purpose Partition 3 - No partition size has been set but data has been added to it."));
-                        success = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -742,13 +742,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError(152, string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         bytesGenPart4, _parms.NumUserPages)));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp4Attr != SfValueEnhGpp4.Default) && (ExtGpp4Attr != SfValueExtGpp4.Default))
                 {
                     errors.Add(new DriverValidationError(54, "eCSD[53] Bit 7-4 & eCSD[156] Bit 4: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)
@@ -758,7 +758,7 @@ namespace Emmc450
                     {
                         errors.Add(new DriverValidationError(152, string.Format("Data in General Purpose Partition 4 of 0x{0:X} pages exceeds the General Purpose Partition 4 size of 0x{1:X} pages",
                            _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, bytesGenPart4no2)));
-                        success = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -767,13 +767,13 @@ namespace Emmc450
                 if (EnhGpp4Attr != SfValueEnhGpp4.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 4: General Purpose User Partition 4 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp4Attr != SfValueExtGpp4.Default)
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[53] Bit 7-4: General Purpose User Partition 4 Size is zero - set the Extended attribute to default or set a Size"));
-                    success = true;
+                    errorsFound = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)
@@ -781,7 +781,7 @@ namespace Emmc450
                     if (Enabled)
                     {
                         errors.Add(new DriverValidationError(152, "eCSD[154:152]: General Purpose Partition 4 - No partition size has been set but data has been added to it."));
-                        success = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -798,7 +798,7 @@ namespace Emmc450
             {
                 errors.Add(new DriverValidationError(513, string.Format("Enhanced User Data Area Size and General Purpose User Partition 1 to 4 Size will exceed the device limit - Over All Size:{0} - Device Size:{1}",
                     totalPartitionBytes, _parms.NumUserPages)));
-                success = true;
+                errorsFound = true;
             }
             else
             {
@@ -819,11 +819,11 @@ namespace Emmc450
                 if (PartSettingCompleted == SfValuePartCompleted.Default)
                 {
                     errors.Add(new DriverValidationError(155, "eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' "));
-                    success = true;
+                    errorsFound = true;
                 }
             }
 
-            return success;
+            return errorsFound;
         }
 
 

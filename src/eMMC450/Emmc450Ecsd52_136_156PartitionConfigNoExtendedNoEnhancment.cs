@@ -449,7 +449,7 @@ namespace Emmc450
         {
             // Every failed check adds its own entry instead of returning early, so the user sees
             // all problems at once.
-            bool erroronly = false;
+            bool errorsFound = false;
 
             //EnhUserDataArea
             long enhUserDataAreaSizeInBytes = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
@@ -461,7 +461,7 @@ namespace Emmc450
                 if (EnhUserDataAreaSize > _parms.EnhUserDataAreaMaxSize)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataArea, string.Format("eCSD[143:140]: The Enhanced User Data Area Size exceeds limit - Set to {0} - Max Size {1} ", EnhUserDataAreaSize, _parms.EnhUserDataAreaMaxSize)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 // The start address must fall on the same unit boundary as the size. With the
@@ -469,14 +469,14 @@ namespace Emmc450
                 if (EnhUserDataStartAddress % (1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize) != 0)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataArea, string.Format("eCSD[139:136]: The Enhanced User Area Start Address is not alligned to High capacity memory - Start Address needs to be a multiple of High-Capacity-Memory-Block-Size: {0} ", 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 if (EnhUserDataStartAddress > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataArea, string.Format("eCSD[139:136]: The Enhanced User Area Start Address exceeds device limit - Start:{0} - Device Size:{1}",
                         EnhUserDataStartAddress, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 // Start plus scaled size must not pass the end of the user area. The start itself
@@ -485,7 +485,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataArea, string.Format("eCSD[143:140] & eCSD[139:136]: The Enhanced User Area exceeds device limit - Start Page:{0} - Size in Pages:{1} - Device Size in Pages:{2} ",
                         EnhUserDataStartAddress, EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 // A non-zero enhanced area with no enhanced attribute is rejected. An enhanced
@@ -494,14 +494,14 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataAreaAttribute,
                         string.Format("eCSD[156] - Bit 0: Enhanced attribute in User Data Area is not enabled - Please select 'Set Enhanced attribute in User Data Area' ")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 if (PartSettingCompleted == SfValuePartCompleted.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition155Attributes,
                         string.Format("eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' ")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -510,13 +510,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataStartAddress,
                         string.Format("eCSD[139:136]: Enhanced User Data Area Size is zero - set the Enhanced User Area Start Address also to zero or set a size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
                 if (EnhUSerAttr != SfValueEnhUser.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition156Attributes,
                         string.Format("eCSD[156] - Bit 0: Enhanced User Data Area Size is zero - set the Enhanced attribute in User Data Area also to default or set a size. ")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
 
@@ -534,7 +534,7 @@ namespace Emmc450
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition1,
                         string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 // A GPP may carry either the enhanced attribute or an extended attribute, not
@@ -543,7 +543,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended53Attributes,
                         string.Format("eCSD[52] Bit 0-3 & eCSD[156] Bit 1: Invalid selection - only one selection is allowed - enhanced  OR  extended selection")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -554,13 +554,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition156Attributes,
                         string.Format("eCSD[156] Bit 1: General Purpose User Partition 1 Size is zero - set the Enhanced attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
                 if (ExtGpp1Attr != SfValueExtGpp1.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended52Attributes,
                         string.Format("eCSD[52] Bit 0-3: General Purpose User Partition 1 Size is zero - set the Extended attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
 
@@ -575,14 +575,14 @@ namespace Emmc450
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition2,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize2, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 if (EnhGpp2Attr != SfValueEnhGpp2.Default && ExtGpp2Attr != SfValueExtGpp2.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended53Attributes,
                         string.Format("eCSD[52] Bit 4-7 & eCSD[156] Bit 2: Invalid selection - only one selection is allowed - enhanced  OR  extended selection")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -591,13 +591,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition156Attributes,
                         string.Format("eCSD[156] Bit 2: General Purpose User Partition 2 Size is zero - set the Enhanced attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
                 if (ExtGpp2Attr != SfValueExtGpp2.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended52Attributes,
                         string.Format("eCSD[52] Bit 7-4: General Purpose User Partition 2 Size is zero - set the Extended attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
 
@@ -612,7 +612,7 @@ namespace Emmc450
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition3,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize3, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
 
@@ -620,7 +620,7 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition4,
                         string.Format("eCSD[53] Bit 3-0 & eCSD[156] Bit 3: Invalid selection - only one selection is allowed - enhanced  OR  extended selection")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -629,13 +629,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition156Attributes,
                         string.Format("eCSD[156] Bit 2: General Purpose User Partition 3 Size is zero - set the Enhanced attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
                 if (ExtGpp3Attr != SfValueExtGpp3.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended53Attributes,
                         string.Format("eCSD[53] Bit 3-0: General Purpose User Partition 3 Size is zero - set the Extended attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
 
@@ -650,14 +650,14 @@ namespace Emmc450
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition4,
                         string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}",
                         gppSize4, _parms.NumUserPages)));
-                    erroronly = true;
+                    errorsFound = true;
                 }
 
                 if (EnhGpp4Attr != SfValueEnhGpp4.Default && ExtGpp4Attr != SfValueExtGpp4.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.GenPurposePartition4,
                         string.Format("eCSD[53] Bit 7-4 & eCSD[156] Bit 4: Invalid selection - only one selection is allowed - enhanced  OR  extended selection")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -666,13 +666,13 @@ namespace Emmc450
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Partition156Attributes,
                         string.Format("eCSD[156] Bit 4: General Purpose User Partition 4 Size is zero - set the Enhanced attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
                 if (ExtGpp4Attr != SfValueExtGpp4.Default)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.Extended53Attributes,
                         string.Format("eCSD[53] Bit 7-4: General Purpose User Partition 4 Size is zero - set the Extended attribute to default or set a Size")));
-                    erroronly = true;
+                    errorsFound = true;
                 }
             }
 
@@ -683,7 +683,7 @@ namespace Emmc450
                 errors.Add(new DriverValidationError((int)SettingIds.Partition,
                     string.Format("Enhanced User Data Area Size and General Purpose User Partition 1 to 4 Size will exceed the device limit - Over All Size:{0} - Device Size:{1}",
                     size, _parms.NumUserPages)));
-                erroronly = true;
+                errorsFound = true;
             }
             else
             {
@@ -698,12 +698,12 @@ namespace Emmc450
             {
                 errors.Add(new DriverValidationError((int)SettingIds.Partition155Attributes,
                     string.Format("eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' ")));
-                erroronly = true;
+                errorsFound = true;
             }
 
             if (!(Enabled))
             {
-                // This is an informational note only. It does not set erroronly, so a disabled job
+                // This is an informational note only. It does not set errorsFound, so a disabled job
                 // with sizes set still validates.
                 if (EnhUserDataAreaSize != 0 || GenPurposePartition1Size != 0 || GenPurposePartition2Size != 0 || GenPurposePartition3Size != 0 || GenPurposePartition4Size != 0)
                 {
@@ -713,7 +713,7 @@ namespace Emmc450
 
             // Returns true when at least one real error was added. The FYI entry above does not
             // count.
-            return (erroronly);
+            return (errorsFound);
         }
 
         public virtual bool Test(Collection<DriverValidationError> errors)

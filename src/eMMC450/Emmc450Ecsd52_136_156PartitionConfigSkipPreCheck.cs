@@ -641,12 +641,12 @@ namespace Emmc450
         /// Validate Driver Error Class List. This method is run only if the Test () method gets called I the Test BPS.  It is run once per BPS when the device states (address mode and major group mode) change.  Any newly generated errors should be added to the errors collection.
         /// </summary>
         /// <param name="errors">Provides a handler to an existing list of errors.</param>
-        /// <returns>Returns a bool value indicating whether the configurable values were valid.</returns>
+        /// <returns>True when errors were found.</returns>
         public bool Validate(Collection<DriverValidationError> errors)
         {
             // The returned flag becomes true whenever a blocking message is added. Messages marked
             // Note or FYI leave it unchanged.
-            bool isValid = false;
+            bool errorsFound = false;
 
             // Sizes are converted to pages as value × 1024 × HighCapEraseUnitSize ×
             // HighCapWriteProtGroupeSize. For example, a size of 2 with an erase unit of 1 and a
@@ -657,7 +657,7 @@ namespace Emmc450
                 if (EnhUserDataAreaSize > _parms.EnhUserDataAreaMaxSize)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[143:140]: The Enhanced User Data Area Size exceeds limit - Set to {0} - Max Size {1} ", EnhUserDataAreaSize, _parms.EnhUserDataAreaMaxSize)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // The start address must be a multiple of one size unit in pages. With an erase
@@ -666,13 +666,13 @@ namespace Emmc450
                 if (EnhUserDataStartAddress % (1024L * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize) != 0)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[139:136]: The Enhanced User Area Start Address is not aligned to High capacity memory - Start Address needs to be a multiple of High-Capacity-Memory-Block-Size: {0} ", 1024L * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (EnhUserDataStartAddress > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[139:136]: The Enhanced User Area Start Address exceeds device limit - Start:{0} - Device Size:{1}", EnhUserDataStartAddress, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // This check covers the end of the area, start plus size in pages, so an area that
@@ -680,7 +680,7 @@ namespace Emmc450
                 if (EnhUserDataStartAddress + hccapUserData > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[143:140] & eCSD[139:136]: The Enhanced User Area exceeds device limit - Start Page:{0} - Size in Pages:{1} - Device Size in Pages:{2} ", EnhUserDataStartAddress, EnhUserDataAreaSize * 1024u * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // A non-zero enhanced user size requires the User enhanced attribute. The size
@@ -688,7 +688,7 @@ namespace Emmc450
                 if (EnhUSerAttr == 0x00)
                 {
                     errors.Add(new DriverValidationError(159, "eCSD[156] - Bit 0: Enhanced attribute in User Data Area is not enabled - Please select 'Set Enhanced attribute in User Data Area' "));
-                    isValid = true;
+                    errorsFound = true;
                 }
             }
             else
@@ -697,13 +697,13 @@ namespace Emmc450
                 if (EnhUserDataStartAddress != 0)
                 {
                     errors.Add(new DriverValidationError(139, "eCSD[139:136]: Enhanced User Data Area Size is zero - set the Enhanced User Area Start Address also to zero or set a size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (EnhUSerAttr != 0x00)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] - Bit 0: Enhanced User Data Area Size is zero - set the Enhanced attribute in User Data Area also to default or set a size. "));
-                    isValid = true;
+                    errorsFound = true;
                 }
             }
 
@@ -714,7 +714,7 @@ namespace Emmc450
                 if (hccapGpp1 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(143, string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp1, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // A GPP may carry either the enhanced attribute or an extended attribute, never
@@ -722,7 +722,7 @@ namespace Emmc450
                 if ((EnhGpp1Attr != SfValueEnhGpp1.Default) && (ExtGpp1Attr != SfValueExtGpp1.Default))
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[52] Bit 0-3 & eCSD[156] Bit 1: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Check if Gpp1 Partition is big enough for the set data.
@@ -735,7 +735,7 @@ namespace Emmc450
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > gppPartitionSize)
                     {
                         errors.Add(new DriverValidationError(143, string.Format("Data in General Purpose Partition 1 of 0x{0:X} pages exceeds the General Purpose Partition 1 size of 0x{1:X} pages", _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, gppPartitionSize)));
-                        isValid = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -745,13 +745,13 @@ namespace Emmc450
                 if (EnhGpp1Attr != 0)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 1: General Purpose User Partition 1 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp1Attr != 0)
                 {
                     errors.Add(new DriverValidationError(52, "eCSD[52] Bit 0-3: General Purpose User Partition 1 Size is zero - set the Extended attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Gpp1 size is 0 but partition has data loaded.
@@ -763,7 +763,7 @@ namespace Emmc450
                     if (Enabled == true)
                     {
                         errors.Add(new DriverValidationError(143, "eCSD[145:143]]: General Purpose Partition 1 - No partition size has been set but data has been added to it."));
-                        isValid = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -780,13 +780,13 @@ namespace Emmc450
                 if (hccapGpp2 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(146, string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp2, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp2Attr != SfValueEnhGpp2.Default) && (ExtGpp2Attr != SfValueExtGpp2.Default))
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[52] Bit 4-7 & eCSD[156] Bit 2: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Check if Gpp2 Partition is big enough for the set data.
@@ -797,7 +797,7 @@ namespace Emmc450
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > gppPartitionSize)
                     {
                         errors.Add(new DriverValidationError(146, string.Format("Data in General Purpose Partition 2 of 0x{0:X} pages exceeds the General Purpose Partition 2 size of 0x{1:X} pages", _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, gppPartitionSize)));
-                        isValid = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -807,13 +807,13 @@ namespace Emmc450
                 if (EnhGpp2Attr != 0)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 2: General Purpose User Partition 2 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp2Attr != 0)
                 {
                     errors.Add(new DriverValidationError(52, "eCSD[52] Bit 7-4: General Purpose User Partition 2 Size is zero - set the Extended attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Gpp2 size is 0 but partition has data loaded.
@@ -822,7 +822,7 @@ namespace Emmc450
                     if (Enabled == true)
                     {
                         errors.Add(new DriverValidationError(146, "eCSD[148:146]]: General Purpose Partition 2 - No partition size has been set but data has been added to it."));
-                        isValid = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -838,13 +838,13 @@ namespace Emmc450
                 if (hccapGpp3 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(149, string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp3, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp3Attr != SfValueEnhGpp3.Default) && (ExtGpp3Attr != SfValueExtGpp3.Default))
                 {
                     errors.Add(new DriverValidationError(54, "eCSD[53] Bit 3-0 & eCSD[156] Bit 3: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Check if Gpp3 Partition is big enough for the set data.
@@ -855,7 +855,7 @@ namespace Emmc450
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > gppPartitionSize)
                     {
                         errors.Add(new DriverValidationError(149, string.Format("Data in General Purpose Partition 3 of 0x{0:X} pages exceeds the General Purpose Partition 3 size of 0x{1:X} pages", _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, gppPartitionSize)));
-                        isValid = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -865,13 +865,13 @@ namespace Emmc450
                 if (EnhGpp3Attr != 0)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 3: General Purpose User Partition 3 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp3Attr != 0)
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[53] Bit 3-0: General Purpose User Partition 3 Size is zero - set the Extended attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Gpp3 size is 0 but partition has data loaded.
@@ -880,7 +880,7 @@ namespace Emmc450
                     if (Enabled == true)
                     {
                         errors.Add(new DriverValidationError(149, "eCSD[151:149]: General Purpose Partition 3 - No partition size has been set but data has been added to it."));
-                        isValid = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -896,13 +896,13 @@ namespace Emmc450
                 if (hccapGpp4 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(152, string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}", hccapGpp4, _parms.NumUserPages)));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if ((EnhGpp4Attr != SfValueEnhGpp4.Default) && (ExtGpp4Attr != SfValueExtGpp4.Default))
                 {
                     errors.Add(new DriverValidationError(54, "eCSD[53] Bit 7-4 & eCSD[156] Bit 4: Invalid selection - only one selection is allowed - enhanced  OR  extended selection"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Check if Gpp4 Partition is big enough for the set data.
@@ -913,7 +913,7 @@ namespace Emmc450
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > gppPartitionSize)
                     {
                         errors.Add(new DriverValidationError(152, string.Format("Data in General Purpose Partition 4 of 0x{0:X} pages exceeds the General Purpose Partition 4 size of 0x{1:X} pages", _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, gppPartitionSize)));
-                        isValid = true;
+                        errorsFound = true;
                     }
                 }
             }
@@ -923,13 +923,13 @@ namespace Emmc450
                 if (EnhGpp4Attr != 0)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] Bit 4: General Purpose User Partition 4 Size is zero - set the Enhanced attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 if (ExtGpp4Attr != 0)
                 {
                     errors.Add(new DriverValidationError(53, "eCSD[53] Bit 7-4: General Purpose User Partition 4 Size is zero - set the Extended attribute to default or set a Size"));
-                    isValid = true;
+                    errorsFound = true;
                 }
 
                 // Gpp4 size is 0 but partition has data loaded.
@@ -938,7 +938,7 @@ namespace Emmc450
                     if (Enabled == true)
                     {
                         errors.Add(new DriverValidationError(152, "eCSD[154:152]: General Purpose Partition 4 - No partition size has been set but data has been added to it."));
-                        isValid = true;
+                        errorsFound = true;
                     }
                     else
                     {
@@ -954,7 +954,7 @@ namespace Emmc450
             if (totalUserPartitionSize > _parms.NumUserPages)
             {
                 errors.Add(new DriverValidationError(513, string.Format("Enhanced User Data Area Size and General Purpose User Partition 1 to 4 Size will exceed the device limit - Over All Size:{0} - Device Size:{1}", totalUserPartitionSize, _parms.NumUserPages)));
-                isValid = true;
+                errorsFound = true;
             }
             else
             {
@@ -975,11 +975,11 @@ namespace Emmc450
                 if (PartSettingCompleted == SfValuePartCompleted.Default)
                 {
                     errors.Add(new DriverValidationError(155, "eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' "));
-                    isValid = true;
+                    errorsFound = true;
                 }
             }
 
-            return isValid;
+            return errorsFound;
         }
 
         /// <summary>

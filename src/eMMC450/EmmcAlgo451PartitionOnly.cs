@@ -194,12 +194,12 @@ namespace Emmc450
 		/// </summary>
 		public override bool Validate(ref Collection<DriverValidationError> errors)
 		{
-			bool valid = OverallValidate(ref errors);
+			bool errorsFound = OverallValidate(ref errors);
 			if ((EmmcVersion != eMMCVersionType.VERSION_450) &&
 					(EmmcVersion != eMMCVersionType.VERSION_451))
 			{
 				errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 4.50/4.51"));
-				valid = true;
+				errorsFound = true;
 			}
 
 			// store image sizes
@@ -208,10 +208,10 @@ namespace Emmc450
 			if (ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations,
 					PostRegionOperationsSet2))
 			{
-				valid = true;
+				errorsFound = true;
 			}
 
-			return valid;
+			return errorsFound;
 		}
 
 		public override string Put(string cmd)

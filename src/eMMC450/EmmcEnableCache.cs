@@ -122,16 +122,12 @@ namespace Emmc450
 
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            bool valid = false;
-
-            return valid;
+            return false;
         }
 
         public virtual bool Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            bool valid = false;
-
-            return valid;
+            return false;
         }
 
         #endregion
