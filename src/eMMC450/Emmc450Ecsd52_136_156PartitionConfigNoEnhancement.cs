@@ -499,8 +499,8 @@ namespace Emmc450
             // Example: size 2, erase unit 1, WP group 4 gives 2 * 1024 * 1 * 4 = 8192. This value
             // is compared against NumUserPages. The product is computed in uint before it is
             // widened to Int64.
-            Int64 bytesEnhUser = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-            if (bytesEnhUser != 0)
+            Int64 pagesEnhUser = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (pagesEnhUser != 0)
             {
 
                 if (EnhUserDataAreaSize > _parms.EnhUserDataAreaMaxSize)
@@ -528,7 +528,7 @@ namespace Emmc450
 
                 // Start plus size must fit in NumUserPages. Checking the start alone (the test
                 // above) still allows the area to run off the end.
-                if ((EnhUserDataStartAddress + bytesEnhUser) > _parms.NumUserPages)
+                if ((EnhUserDataStartAddress + pagesEnhUser) > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(140, string.Format("eCSD[143:140] & eCSD[139:136]: The Enhanced User Area exceeds device limit - Start Page:{0} - Size in Pages:{1} - Device Size in Pages:{2} ",
                         EnhUserDataStartAddress, (EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize), _parms.NumUserPages)));
@@ -563,13 +563,13 @@ namespace Emmc450
 
             // Enhanced GPP space is counted twice against capacity. For example, size 1 with erase
             // unit 1 and WP group 4 gives 4096, or 8192 when enhanced.
-            var bytesGenPart1 = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp1Attr == SfValueEnhGpp1.Enhanced) ? 2 : 1);
-            if (bytesGenPart1 != 0)
+            var pagesGenPart1 = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp1Attr == SfValueEnhGpp1.Enhanced) ? 2 : 1);
+            if (pagesGenPart1 != 0)
             {
-                if (bytesGenPart1 > _parms.NumUserPages)
+                if (pagesGenPart1 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(143, string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}",
-                        bytesGenPart1, _parms.NumUserPages)));
+                        pagesGenPart1, _parms.NumUserPages)));
                     errorsFound = true;
                 }
 
@@ -585,11 +585,11 @@ namespace Emmc450
                 {
                     // The image is compared with the plain size, without the enhanced doubling,
                     // because doubling only affects how much device capacity the partition uses.
-                    var bytesGenPart1no2 = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > bytesGenPart1no2)
+                    var pagesGenPart1NotDoubled = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > pagesGenPart1NotDoubled)
                     {
                         errors.Add(new DriverValidationError(143, string.Format("Data in General Purpose Partition 1 of 0x{0:X} pages exceeds the General Purpose Partition 1 size of 0x{1:X} pages",
-                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, bytesGenPart1no2)));
+                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, pagesGenPart1NotDoubled)));
                         errorsFound = true;
                     }
                 }
@@ -625,13 +625,13 @@ namespace Emmc450
                 }
             }
 
-            var bytesGenPart2 = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp2Attr == SfValueEnhGpp2.Enhanced) ? 2 : 1);
-            if (bytesGenPart2 != 0)
+            var pagesGenPart2 = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp2Attr == SfValueEnhGpp2.Enhanced) ? 2 : 1);
+            if (pagesGenPart2 != 0)
             {
-                if (bytesGenPart2 > _parms.NumUserPages)
+                if (pagesGenPart2 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(146, string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}",
-                        bytesGenPart2, _parms.NumUserPages)));
+                        pagesGenPart2, _parms.NumUserPages)));
                     errorsFound = true;
                 }
 
@@ -643,11 +643,11 @@ namespace Emmc450
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)
                 {
-                    var bytesGenPart2no2 = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > bytesGenPart2no2)
+                    var pagesGenPart2NotDoubled = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > pagesGenPart2NotDoubled)
                     {
                         errors.Add(new DriverValidationError(146, string.Format("Data in General Purpose Partition 2 of 0x{0:X} pages exceeds the General Purpose Partition 2 size of 0x{1:X} pages",
-                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, bytesGenPart2no2)));
+                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, pagesGenPart2NotDoubled)));
                         errorsFound = true;
                     }
                 }
@@ -680,13 +680,13 @@ namespace Emmc450
                 }
             }
 
-            var bytesGenPart3 = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp3Attr == SfValueEnhGpp3.Enhanced) ? 2 : 1);
-            if (bytesGenPart3 != 0)
+            var pagesGenPart3 = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp3Attr == SfValueEnhGpp3.Enhanced) ? 2 : 1);
+            if (pagesGenPart3 != 0)
             {
-                if (bytesGenPart3 > _parms.NumUserPages)
+                if (pagesGenPart3 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(149, string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}",
-                        bytesGenPart3, _parms.NumUserPages)));
+                        pagesGenPart3, _parms.NumUserPages)));
                     errorsFound = true;
                 }
 
@@ -698,11 +698,11 @@ namespace Emmc450
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)
                 {
-                    var bytesGenPart3no2 = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > bytesGenPart3no2)
+                    var pagesGenPart3NotDoubled = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > pagesGenPart3NotDoubled)
                     {
                         errors.Add(new DriverValidationError(149, string.Format("Data in General Purpose Partition 3 of 0x{0:X} pages exceeds the General Purpose Partition 3 size of 0x{1:X} pages",
-                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, bytesGenPart3no2)));
+                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, pagesGenPart3NotDoubled)));
                         errorsFound = true;
                     }
                 }
@@ -735,13 +735,13 @@ namespace Emmc450
                 }
             }
 
-            var bytesGenPart4 = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp4Attr == SfValueEnhGpp4.Enhanced) ? 2 : 1);
-            if (bytesGenPart4 != 0)
+            var pagesGenPart4 = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize * ((EnhGpp4Attr == SfValueEnhGpp4.Enhanced) ? 2 : 1);
+            if (pagesGenPart4 != 0)
             {
-                if (bytesGenPart4 > _parms.NumUserPages)
+                if (pagesGenPart4 > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError(152, string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}",
-                        bytesGenPart4, _parms.NumUserPages)));
+                        pagesGenPart4, _parms.NumUserPages)));
                     errorsFound = true;
                 }
 
@@ -753,11 +753,11 @@ namespace Emmc450
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)
                 {
-                    var bytesGenPart4no2 = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > bytesGenPart4no2)
+                    var pagesGenPart4NotDoubled = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > pagesGenPart4NotDoubled)
                     {
                         errors.Add(new DriverValidationError(152, string.Format("Data in General Purpose Partition 4 of 0x{0:X} pages exceeds the General Purpose Partition 4 size of 0x{1:X} pages",
-                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, bytesGenPart4no2)));
+                           _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, pagesGenPart4NotDoubled)));
                         errorsFound = true;
                     }
                 }
@@ -793,17 +793,17 @@ namespace Emmc450
             // The total of all areas, with enhanced GPPs doubled, must fit in NumUserPages.
             // UsableUserPartitionSize is updated only when the total fits. Otherwise it keeps its
             // earlier value.
-            Int64 totalPartitionBytes = bytesEnhUser + bytesGenPart1 + bytesGenPart2 + bytesGenPart3 + bytesGenPart4;
-            if (totalPartitionBytes > _parms.NumUserPages)
+            Int64 totalPartitionPages = pagesEnhUser + pagesGenPart1 + pagesGenPart2 + pagesGenPart3 + pagesGenPart4;
+            if (totalPartitionPages > _parms.NumUserPages)
             {
                 errors.Add(new DriverValidationError(513, string.Format("Enhanced User Data Area Size and General Purpose User Partition 1 to 4 Size will exceed the device limit - Over All Size:{0} - Device Size:{1}",
-                    totalPartitionBytes, _parms.NumUserPages)));
+                    totalPartitionPages, _parms.NumUserPages)));
                 errorsFound = true;
             }
             else
             {
                 // Example: 0x100000 user pages minus 0x6000 in partitions leaves 0xFA000.
-                _parms.UsableUserPartitionSize = _parms.NumUserPages - totalPartitionBytes;
+                _parms.UsableUserPartitionSize = _parms.NumUserPages - totalPartitionPages;
             }
 
             // Any configured area requires the completion flag to be selected. Without it, the

@@ -452,11 +452,11 @@ namespace Emmc450
             bool errorsFound = false;
 
             //EnhUserDataArea
-            long enhUserDataAreaSizeInBytes = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            long enhUserDataAreaSizeInPages = EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
 
             // A zero size means no enhanced user area, so the else branch requires the start
             // address and attribute to stay at their defaults as well.
-            if (enhUserDataAreaSizeInBytes != 0)
+            if (enhUserDataAreaSizeInPages != 0)
             {
                 if (EnhUserDataAreaSize > _parms.EnhUserDataAreaMaxSize)
                 {
@@ -481,7 +481,7 @@ namespace Emmc450
 
                 // Start plus scaled size must not pass the end of the user area. The start itself
                 // is compared unscaled.
-                if (EnhUserDataStartAddress + enhUserDataAreaSizeInBytes > _parms.NumUserPages)
+                if (EnhUserDataStartAddress + enhUserDataAreaSizeInPages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)SettingIds.EnhUserDataArea, string.Format("eCSD[143:140] & eCSD[139:136]: The Enhanced User Area exceeds device limit - Start Page:{0} - Size in Pages:{1} - Device Size in Pages:{2} ",
                         EnhUserDataStartAddress, EnhUserDataAreaSize * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize, _parms.NumUserPages)));
@@ -677,7 +677,7 @@ namespace Emmc450
             }
 
             //Combination
-            long size = enhUserDataAreaSizeInBytes + gppSize + gppSize2 + gppSize3 + gppSize4;
+            long size = enhUserDataAreaSizeInPages + gppSize + gppSize2 + gppSize3 + gppSize4;
             if (size > _parms.NumUserPages)
             {
                 errors.Add(new DriverValidationError((int)SettingIds.Partition,
@@ -694,7 +694,7 @@ namespace Emmc450
 
             // Run always sets the completion flag, so any partition size needs it selected (the
             // enhanced-area branch above reports it for the enhanced user area).
-            if (enhUserDataAreaSizeInBytes == 0 && gppSize + gppSize2 + gppSize3 + gppSize4 != 0 && PartSettingCompleted == SfValuePartCompleted.Default)
+            if (enhUserDataAreaSizeInPages == 0 && gppSize + gppSize2 + gppSize3 + gppSize4 != 0 && PartSettingCompleted == SfValuePartCompleted.Default)
             {
                 errors.Add(new DriverValidationError((int)SettingIds.Partition155Attributes,
                     string.Format("eCSD[155] - Bit 0: Partition Settings Completed notification bit is not enabled - Please select 'Notify device that the partition setup has been completed' ")));
