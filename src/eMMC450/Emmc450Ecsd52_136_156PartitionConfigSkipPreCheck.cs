@@ -1077,8 +1077,8 @@ namespace Emmc450
         {
             // Multi-byte eCSD fields are little endian. For example, bytes [140..142] = 0x00,
             // 0x10, 0x00 read as 0x1000.
-            long readStartAddres = _emmcEcsd.EcsdData[136] + (_emmcEcsd.EcsdData[137] << 8) + (_emmcEcsd.EcsdData[138] << 16) + (_emmcEcsd.EcsdData[139] << 24);
-            long readEraseSize = _emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16);
+            long readStartAddress = _emmcEcsd.EcsdData[136] + (_emmcEcsd.EcsdData[137] << 8) + (_emmcEcsd.EcsdData[138] << 16) + (_emmcEcsd.EcsdData[139] << 24);
+            long readEnhSize = _emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16);
 
             long readGppSize1 = _emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] << 8) + (_emmcEcsd.EcsdData[145] << 16);
             long readGppSize2 = _emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] << 8) + (_emmcEcsd.EcsdData[148] << 16);
@@ -1104,7 +1104,7 @@ namespace Emmc450
 
             Console.WriteLine("DUT{0}  - From device  - GPP1-Size:{1:X} - GPP1-Size:{2:X} - GPP1-Size:{3:X} - GPP1-Size:{4:X}", _parms.DutId, readGppSize1, readGppSize2, readGppSize3, readGppSize4);
             Console.WriteLine("DUT{0}  - From device  - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", _parms.DutId, _emmcEcsd.EcsdData[52], _emmcEcsd.EcsdData[53], readEnhAttr);
-            Console.WriteLine("DUT{0}  - From device  - User Enhanced - Start: {1:X} - Size: {2:X} - Complete:{3}", _parms.DutId, readStartAddres, readEraseSize, readComplete);
+            Console.WriteLine("DUT{0}  - From device  - User Enhanced - Start: {1:X} - Size: {2:X} - Complete:{3}", _parms.DutId, readStartAddress, readEnhSize, readComplete);
 
             // check user data
             if ((GenPurposePartition1Size != readGppSize1) || (GenPurposePartition2Size != readGppSize2) || (GenPurposePartition3Size != readGppSize3) || (GenPurposePartition4Size != readGppSize4))
@@ -1119,7 +1119,7 @@ namespace Emmc450
                 return false;
             }
 
-            if ((EnhUserDataStartAddress != readStartAddres) || (EnhUserDataAreaSize != readEraseSize) || (gppEnhAttr != readEnhAttr))
+            if ((EnhUserDataStartAddress != readStartAddress) || (EnhUserDataAreaSize != readEnhSize) || (gppEnhAttr != readEnhAttr))
             {
                 return false;
             }
@@ -1475,21 +1475,21 @@ namespace Emmc450
         /// </summary>
         private void VerifyPartitionSettings(byte[] ecsdData, bool checkCompletionBit = true)
         {
-            int readStartAddres = ecsdData[136] + (ecsdData[137] << 8) + (ecsdData[138] << 16) + (ecsdData[139] << 24);
-            int readEraseSize = ecsdData[140] + (ecsdData[141] << 8) + (ecsdData[142] << 16);
+            int readStartAddress = ecsdData[136] + (ecsdData[137] << 8) + (ecsdData[138] << 16) + (ecsdData[139] << 24);
+            int readEnhSize = ecsdData[140] + (ecsdData[141] << 8) + (ecsdData[142] << 16);
 
             long readGppSize1 = ecsdData[143] + (ecsdData[144] << 8) + (ecsdData[145] << 16);
             long readGppSize2 = ecsdData[146] + (ecsdData[147] << 8) + (ecsdData[148] << 16);
             long readGppSize3 = ecsdData[149] + (ecsdData[150] << 8) + (ecsdData[151] << 16);
             long readGppSize4 = ecsdData[152] + (ecsdData[153] << 8) + (ecsdData[154] << 16);
 
-            byte readErhU = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
+            byte readEnhU = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
             // The masked values keep their bit positions (GPP1 0x02 up to GPP4 0x10), so they
             // compare directly with the enum values, which use the same positions.
-            byte readErh1 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp1Mask);
-            byte readErh2 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp2Mask);
-            byte readErh3 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp3Mask);
-            byte readErh4 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp4Mask);
+            byte readEnh1 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp1Mask);
+            byte readEnh2 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp2Mask);
+            byte readEnh3 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp3Mask);
+            byte readEnh4 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp4Mask);
 
             byte readExt1 = (byte)(ecsdData[52] & ECsd52GenPurposePartExtendedAttributGpp1Mask);
             // The GPP2 and GPP4 extended values stay in the high nibble (0x10 or 0x20), matching
@@ -1500,25 +1500,25 @@ namespace Emmc450
 
             byte readComplete = (byte)(ecsdData[155] & ECsd155PartitionSettingCompletedMask);
 
-            Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}", _parms.DutId, readStartAddres, readEraseSize, readErhU, readComplete);
+            Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}", _parms.DutId, readStartAddress, readEnhSize, readEnhU, readComplete);
             Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}", _parms.DutId, readGppSize1, readGppSize2, readGppSize3, readGppSize4);
             Logger.Info("DUT{0}  - From device  - Ext Attr[52]:0x{1:X} - Ext Attr[53]:0x{2:X} - Enh Attr[156]:0x{3:X} ", _parms.DutId, ecsdData[52], ecsdData[53], ecsdData[156]);
 
             // The comparison mixes uint and int, so both are widened to long. A start address byte
             // [139] of 0x80 or above turns the int negative and can never match.
-            if (EnhUserDataStartAddress != readStartAddres)
+            if (EnhUserDataStartAddress != readStartAddress)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[139:137] Enhanced user data start address does not match - Expected: {0} - from eMMC {1}", EnhUserDataStartAddress, readStartAddres));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[139:137] Enhanced user data start address does not match - Expected: {0} - from eMMC {1}", EnhUserDataStartAddress, readStartAddress));
             }
 
-            if (EnhUserDataAreaSize != readEraseSize)
+            if (EnhUserDataAreaSize != readEnhSize)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[142:140] Enhanced user data area size does not match - Expected: {0} - from eMMC {1}", EnhUserDataAreaSize, readEraseSize));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[142:140] Enhanced user data area size does not match - Expected: {0} - from eMMC {1}", EnhUserDataAreaSize, readEnhSize));
             }
 
-            if ((byte)EnhUSerAttr != readErhU)
+            if ((byte)EnhUSerAttr != readEnhU)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit0: Enhanced user data area attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhUSerAttr, readErhU));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit0: Enhanced user data area attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhUSerAttr, readEnhU));
             }
 
             if (GenPurposePartition1Size != readGppSize1)
@@ -1541,24 +1541,24 @@ namespace Emmc450
                 throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[154:152] General Purpose Partition 4 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition4Size, readGppSize4));
             }
 
-            if ((byte)EnhGpp1Attr != readErh1)
+            if ((byte)EnhGpp1Attr != readEnh1)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit1:  General Purpose Partition 1 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp1Attr, readErh1));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit1:  General Purpose Partition 1 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp1Attr, readEnh1));
             }
 
-            if ((byte)EnhGpp2Attr != readErh2)
+            if ((byte)EnhGpp2Attr != readEnh2)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit2:  General Purpose Partition 2 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp2Attr, readErh2));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit2:  General Purpose Partition 2 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp2Attr, readEnh2));
             }
 
-            if ((byte)EnhGpp3Attr != readErh3)
+            if ((byte)EnhGpp3Attr != readEnh3)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit3:  General Purpose Partition 3 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp3Attr, readErh3));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit3:  General Purpose Partition 3 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp3Attr, readEnh3));
             }
 
-            if ((byte)EnhGpp4Attr != readErh4)
+            if ((byte)EnhGpp4Attr != readEnh4)
             {
-                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit4:  General Purpose Partition 4 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp4Attr, readErh4));
+                throw new ViperException(ErrorCodes.PackedCommandFailed, string.Format("eCSD[156] - Bit4:  General Purpose Partition 4 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp4Attr, readEnh4));
             }
 
             if ((byte)ExtGpp1Attr != readExt1)

@@ -380,8 +380,8 @@ namespace Emmc450
 
             // Both GPP extended-attribute bytes are expected to be zero. Any nonzero eCSD[52] or
             // eCSD[53] makes the chip count as not configured.
-            byte extCsdGenPurproExtAttrGpp1 = 0;
-            byte extCsdGenPurproExtAttrGpp2 = 0;
+            byte extCsdGenPurposeExtAttrGpp1 = 0;
+            byte extCsdGenPurposeExtAttrGpp2 = 0;
             // All five attribute bits are compared with the job value, which can only be 0 or 1.
             // An enhanced GPP bit on the device therefore also counts as a mismatch.
             byte extCsdEnhanUserAttribut = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionAttributeMask);
@@ -389,7 +389,7 @@ namespace Emmc450
             byte extCsdPartiSettingCompleted = (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
 
             System.Console.WriteLine("DUT{0}  - Job settings - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", 
-                _parms.DutId, extCsdGenPurproExtAttrGpp1, extCsdGenPurproExtAttrGpp2, jobEnhanUserAttribut);
+                _parms.DutId, extCsdGenPurposeExtAttrGpp1, extCsdGenPurposeExtAttrGpp2, jobEnhanUserAttribut);
             
             System.Console.WriteLine("DUT{0}  - Job settings - User Enhanced - Start: {1:X} - Size: {2:X}",
                 _parms.DutId, EnhUserDataStartAddress, EnhUserDataAreaSize);
@@ -400,7 +400,7 @@ namespace Emmc450
             System.Console.WriteLine("DUT{0}  - From device  - User Enhanced - Start: {1:X} - Size: {2:X} - Complete:{3}",
                 _parms.DutId, enhUserStartAddr, enhUserSize, extCsdPartiSettingCompleted);
 
-            if (_emmcEcsd.EcsdData[52] != extCsdGenPurproExtAttrGpp1 || _emmcEcsd.EcsdData[53] != extCsdGenPurproExtAttrGpp2)
+            if (_emmcEcsd.EcsdData[52] != extCsdGenPurposeExtAttrGpp1 || _emmcEcsd.EcsdData[53] != extCsdGenPurposeExtAttrGpp2)
             {
                 return false;
             }

@@ -34,7 +34,7 @@ namespace Emmc450
         /// Set by the constructor, so the check readout runs once per instance: once per Init,
         /// because Init creates a new instance each time.
         /// </summary>
-        bool doOnce = true;
+        bool _doOnce = true;
         /// <summary>
         /// DriverOperation class constructor.
         /// </summary>
@@ -45,7 +45,7 @@ namespace Emmc450
             _api = api;
             _parms = parameters;
 
-            doOnce = true;
+            _doOnce = true;
 
         }
         #endregion
@@ -69,12 +69,12 @@ namespace Emmc450
         {
 
             //execute dummy crc after power up
-            if (doOnce)
+            if (_doOnce)
             {
-                doOnce = false;
+                _doOnce = false;
                 // Must come before the range's own read command, because the check readout sends
                 // and stops its own multi-block read.
-                DoCrcVerify();
+                DoDummyCrcVerify();
             }
 
             _currentRegion = region;
@@ -170,7 +170,7 @@ namespace Emmc450
             _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.Response1);
         }
 
-        void DoCrcVerify()
+        void DoDummyCrcVerify()
         {
             // The readout address comes from the owning algo, so Parameters.BaseAlgoRef must be an
             // EmmcAlgo450Tos.
