@@ -1326,7 +1326,7 @@ public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
     {
         byte enhAttrUser;
 
-        enhAttrUser = (byte)(_emmcEcsd.EcsdData[156] & 1);
+        enhAttrUser = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
 
         EnhUserDataStartAddress = _emmcEcsd.EcsdData[136];
         EnhUserDataStartAddress += (uint)_emmcEcsd.EcsdData[137] << 8; 

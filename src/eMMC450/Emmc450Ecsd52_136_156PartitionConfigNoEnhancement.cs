@@ -408,7 +408,7 @@ namespace Emmc450
                         // The device layout differs from the job, but the completion flag is
                         // already set on the device. The layout can no longer be rewritten, so the
                         // job stops here.
-                        if (1 == (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))
+                        if (ECsd155PartitionSettingCompletedMask == (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))
                         {
                             var strEx = string.Format("eCSD[155] Partition Setting Completed flag is already set - Expected: 0x{0:X} - from device: 0x{1:X} ",
                          0x00, (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask));
@@ -461,7 +461,7 @@ namespace Emmc450
 
                 // The flag is normalised to 0 or 1 so that the cast to the enum is always a
                 // defined member.
-                PartSettingCompleted = (SfValuePartCompleted)(((_emmcEcsd.EcsdData[155] & 0x01) == 0) ? 0 : 1);
+                PartSettingCompleted = (SfValuePartCompleted)(((_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask) == 0) ? 0 : 1);
                 // `|=` is used instead of `||` so that every Store method runs. Each one loads its
                 // own fields, even after an earlier one returned true.
                 saveJob |= StoreEnhUserParameter();
@@ -924,7 +924,7 @@ namespace Emmc450
             var currGen3Size = _emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] << 8) + (_emmcEcsd.EcsdData[151] << 16);
             var currGen4Size = _emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] << 8) + (_emmcEcsd.EcsdData[154] << 16);
 
-            var currCompletedfBit = (byte)(_emmcEcsd.EcsdData[155] & 0x01);
+            var currCompletedfBit = (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
 
             // The two nibble-aligned enum values add up to the whole eCSD[52] byte. For example,
             // SystemCode for GPP1 plus NonPersistent for GPP2 gives 0x01 + 0x20 = 0x21.
@@ -1310,7 +1310,7 @@ namespace Emmc450
             var gpp4Size = ecsdData[152] + (ecsdData[153] << 8) + (ecsdData[154] << 16);
 
             // The enhanced bits are left in place, not shifted, to match the enum values.
-            var enhancedUser = (byte)(ecsdData[156] & 0x01);
+            var enhancedUser = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
             var enhanceGpp1 = (byte)(ecsdData[156] & 0x02);
             var enhanceGpp2 = (byte)(ecsdData[156] & 0x04);
             var enhancedGpp3 = (byte)(ecsdData[156] & 0x08);
@@ -1323,7 +1323,7 @@ namespace Emmc450
             var extGpp3 = (byte)(ecsdData[53] & 0x0F);
             var extGpp4 = (byte)(ecsdData[53] & 0xF0);
 
-            var completedBit = (byte)(ecsdData[155] & 0x01);
+            var completedBit = (byte)(ecsdData[155] & ECsd155PartitionSettingCompletedMask);
 
 
             Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}",
@@ -1493,7 +1493,7 @@ namespace Emmc450
         /// </summary>
         bool StoreEnhUserParameter()
         {
-            var localEnab = (byte)(_emmcEcsd.EcsdData[156] & 0x01);
+            var localEnab = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
 
             // The start address is 4 bytes, least significant first. Bytes 0x00, 0x20, 0x01, 0x00
             // give 0x00012000.

@@ -298,7 +298,7 @@ namespace Emmc450
                         return;
 
                     // Check partition setting has been completed
-                    if (0x01 == (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))
+                    if (ECsd155PartitionSettingCompletedMask == (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))
                     {
                         var ex = string.Format("eCSD[155] Partition Setting Completed flag is already set - Expected: 0x{0:X} - from device: 0x{1:X} ", 0x00, (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask));
                         throw new ViperException(ErrorCodes.DriverError, ex);

@@ -416,7 +416,7 @@ namespace Emmc450
                         bool isEnabled = false;
                         // Reads back the completion bit as 0 or 1, which are exactly the two
                         // SfValuePartCompleted values.
-                        PartSettingCompleted = (SfValuePartCompleted)((_emmcEcsd.EcsdData[155] & 0x01) == 0 ? 0 : 1);
+                        PartSettingCompleted = (SfValuePartCompleted)((_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask) == 0 ? 0 : 1);
                         // |= keeps every Store call running even after one returns true, so all
                         // properties are filled from the device.
                         isEnabled |= StoreEnhUserParameter();

@@ -685,7 +685,7 @@ namespace Emmc450
 
                 // A non-zero enhanced user size requires the User enhanced attribute. The size
                 // alone is not accepted.
-                if (EnhUSerAttr == 0x00)
+                if (EnhUSerAttr == SfValueEnhUser.Default)
                 {
                     errors.Add(new DriverValidationError(159, "eCSD[156] - Bit 0: Enhanced attribute in User Data Area is not enabled - Please select 'Set Enhanced attribute in User Data Area' "));
                     errorsFound = true;
@@ -700,7 +700,7 @@ namespace Emmc450
                     errorsFound = true;
                 }
 
-                if (EnhUSerAttr != 0x00)
+                if (EnhUSerAttr != SfValueEnhUser.Default)
                 {
                     errors.Add(new DriverValidationError(156, "eCSD[156] - Bit 0: Enhanced User Data Area Size is zero - set the Enhanced attribute in User Data Area also to default or set a size. "));
                     errorsFound = true;

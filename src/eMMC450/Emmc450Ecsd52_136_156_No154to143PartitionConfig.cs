@@ -591,8 +591,8 @@ namespace Emmc450
             long dbgGPP3SizeMult = ecsdData[149] + (ecsdData[150] << 8) + (ecsdData[151] << 16);
             long dbgGPP4SizeMult = ecsdData[152] + (ecsdData[153] << 8) + (ecsdData[154] << 16);
 
-            byte extCsdEnhanUserAttribut = (byte) (ecsdData[156] & 0x01);
-            byte extCsdPartiSettingCompleted = (byte)(ecsdData[155] & 0x01);
+            byte extCsdEnhanUserAttribut = (byte) (ecsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
+            byte extCsdPartiSettingCompleted = (byte)(ecsdData[155] & ECsd155PartitionSettingCompletedMask);
             byte extCsdEraseGroupDef = ecsdData[175];
 
             Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}",
@@ -645,7 +645,7 @@ namespace Emmc450
         /// </summary>
         private bool StoreEnhUserParameter()
         {
-            byte extCsdEnhValue = (byte)(_emmcEcsd.EcsdData[156] & 0x01);
+            byte extCsdEnhValue = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
 
             // The address is built in uint from four bytes, low byte first, so it matches the
             // order SetupPartition writes.
