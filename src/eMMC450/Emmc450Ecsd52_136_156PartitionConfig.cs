@@ -38,11 +38,8 @@ public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
     private ISdApi _api;
     private EmmcParameters _parms;
     private EmmcEcsdAndCo _emmcEcsd;
-    ///<PowerDownPhaseDriver>
     private IRun _powerDown;
-    ///<PowerUpPhaseDriver>
     private IRun _powerUp;
-    ///<InitCardRunDriver>
     private IRun _initCard;
 
     public bool Optional
@@ -854,9 +851,7 @@ public class Emmc450Ecsd52_136_156PartitionConfig : IRun, IOperation
     private void ReadExtCsd()
     {
         _api.SendCommand(Cmd8SendExtCsd, SdResponseType.NoResp, false);
-        SdApiResponse retVal = _api.ReadDataEcsd(1, EmmcDriver.EXT_CSD_BLOCK_SIZE, _emmcEcsd.EcsdTempData,
-                                _parms.BusyTimeoutMs);
-        if (retVal.Fail)
+        if (_api.ReadDataEcsd(1, EmmcDriver.EXT_CSD_BLOCK_SIZE, _emmcEcsd.EcsdTempData, _parms.BusyTimeoutMs).Fail)
         {
             throw new ViperException(ErrorCodes.VenusDataCouldNotBeProcessed,
                 String.Format("DUT{0}: CMD8 - Read eCSD - Time out error.", _parms.DutId));

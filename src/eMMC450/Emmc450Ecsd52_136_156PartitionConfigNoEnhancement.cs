@@ -924,7 +924,7 @@ namespace Emmc450
             var currGen3Size = _emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] << 8) + (_emmcEcsd.EcsdData[151] << 16);
             var currGen4Size = _emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] << 8) + (_emmcEcsd.EcsdData[154] << 16);
 
-            var currCompletedfBit = (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
+            var currCompletedBit = (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
 
             // The two nibble-aligned enum values add up to the whole eCSD[52] byte. For example,
             // SystemCode for GPP1 plus NonPersistent for GPP2 gives 0x01 + 0x20 = 0x21.
@@ -955,7 +955,7 @@ namespace Emmc450
                 return false;
             }
 
-            if ((byte)PartSettingCompleted != currCompletedfBit)
+            if ((byte)PartSettingCompleted != currCompletedBit)
             {
                 return false;
             }

@@ -196,15 +196,14 @@ namespace Emmc450
                     _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant);
                     throw new ViperException(ErrorCodes.FailVerificationCrcMistmatch, string.Format("{0}", response.ResponseString));
                 }
-                var fail = _api.EndVerifyData(_parms.BusyTimeoutMs, 0).Fail;
-                if (fail)
+                if (_api.EndVerifyData(_parms.BusyTimeoutMs, 0).Fail)
                 {
                     _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant);
                     throw new ViperException(ErrorCodes.FailVerificationCrcMistmatch, string.Format("{0}", response.ResponseString));
                 }
                 // The read is stopped explicitly, because the multi-block read is open-ended.
                 _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdPhy.SdResponseType.Response1b, false);
-                var result = _api.GetCrcResultRegisterValue();
+                _api.GetCrcResultRegisterValue();
 
                 _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant); //change back for internal DUTCRC
             }

@@ -214,15 +214,14 @@ namespace Emmc450
                     _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant);
                     throw new ViperException(ErrorCodes.FailVerificationCrcMistmatch, string.Format("{0}", response.ResponseString));
                 }
-                var fail = _api.EndVerifyData(_parms.BusyTimeoutMs, 0).Fail;
-                if (fail)
+                if (_api.EndVerifyData(_parms.BusyTimeoutMs, 0).Fail)
                 {
                     _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant);
                     throw new ViperException(ErrorCodes.FailVerificationCrcMistmatch, string.Format("{0}", response.ResponseString));
                 }
                 // Stops the open-ended read before the next round or the real range starts.
                 _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdPhy.SdResponseType.Response1b, false);
-                var result = _api.GetCrcResultRegisterValue();
+                _api.GetCrcResultRegisterValue();
 
                 _api.SetCrcLoadValue(0, SdPhy.DutCrcMode.Constant); //change back for internal DUTCRC
             }
