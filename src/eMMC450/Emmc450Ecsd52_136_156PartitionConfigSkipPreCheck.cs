@@ -1177,13 +1177,13 @@ namespace Emmc450
                 Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 1 - Size: {1}", _parms.DutId, GenPurposePartition1Size);
 
                 // High-Capacity ERASE UNIT SIZE = [224] * 512-kByte. (224 is non-0 value)
-                cmdValArray[0] = (uint)(0x038F0000 + ((GenPurposePartition1Size & 0xff) << 8));
+                cmdValArray[0] = 0x038F0000 + ((GenPurposePartition1Size & 0xff) << 8);
                 // Each CMD6 argument packs the access mode (0x03, write byte) in bits 25:24, the
                 // eCSD index in bits 23:16 and the value in bits 15:8. For a GPP1 size of
                 // 0x012345, the three writes are 0x038F4500 to [143], 0x03902300 to [144] and
                 // 0x03910100 to [145], least significant byte first.
-                cmdValArray[1] = (uint)(0x03900000 + ((GenPurposePartition1Size >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x03910000 + ((GenPurposePartition1Size >> 16 & 0xff) << 8));
+                cmdValArray[1] = 0x03900000 + ((GenPurposePartition1Size >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x03910000 + ((GenPurposePartition1Size >> 16 & 0xff) << 8);
 
                 // Each byte is its own CMD6, so a failure part way leaves some size bytes written
                 // and others not. The thrown message carries the loop count to show which byte
@@ -1218,9 +1218,9 @@ namespace Emmc450
                 Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 2 - Size: {1}", _parms.DutId, GenPurposePartition2Size);
 
                 // High-Capacity ERASE UNIT SIZE = [224] * 512-kByte. (224 is non-0 value)
-                cmdValArray[0] = (uint)(0x03920000 + ((GenPurposePartition2Size & 0xff) << 8));
-                cmdValArray[1] = (uint)(0x03930000 + ((GenPurposePartition2Size >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x03940000 + ((GenPurposePartition2Size >> 16 & 0xff) << 8));
+                cmdValArray[0] = 0x03920000 + ((GenPurposePartition2Size & 0xff) << 8);
+                cmdValArray[1] = 0x03930000 + ((GenPurposePartition2Size >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x03940000 + ((GenPurposePartition2Size >> 16 & 0xff) << 8);
 
                 for (uint cnt = 0; cnt < 3; cnt++)
                 {
@@ -1248,9 +1248,9 @@ namespace Emmc450
                 Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 3 - Size: {1}", _parms.DutId, GenPurposePartition3Size);
 
                 // High-Capacity ERASE UNIT SIZE = [224] * 512-kByte. (224 is non-0 value)
-                cmdValArray[0] = (uint)(0x03950000 + ((GenPurposePartition3Size & 0xff) << 8));
-                cmdValArray[1] = (uint)(0x03960000 + ((GenPurposePartition3Size >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x03970000 + ((GenPurposePartition3Size >> 16 & 0xff) << 8));
+                cmdValArray[0] = 0x03950000 + ((GenPurposePartition3Size & 0xff) << 8);
+                cmdValArray[1] = 0x03960000 + ((GenPurposePartition3Size >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x03970000 + ((GenPurposePartition3Size >> 16 & 0xff) << 8);
 
                 for (uint cnt = 0; cnt < 3; cnt++)
                 {
@@ -1278,9 +1278,9 @@ namespace Emmc450
                 Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 4 - Size: {1}", _parms.DutId, GenPurposePartition4Size);
 
                 // High-Capacity ERASE UNIT SIZE = [224] * 512-kByte. (224 is non-0 value)
-                cmdValArray[0] = (uint)(0x03980000 + ((GenPurposePartition4Size & 0xff) << 8));
-                cmdValArray[1] = (uint)(0x03990000 + ((GenPurposePartition4Size >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x039A0000 + ((GenPurposePartition4Size >> 16 & 0xff) << 8));
+                cmdValArray[0] = 0x03980000 + ((GenPurposePartition4Size & 0xff) << 8);
+                cmdValArray[1] = 0x03990000 + ((GenPurposePartition4Size >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x039A0000 + ((GenPurposePartition4Size >> 16 & 0xff) << 8);
 
                 for (uint cnt = 0; cnt < 3; cnt++)
                 {
@@ -1308,10 +1308,10 @@ namespace Emmc450
                 Logger.Info("   DUT{0} - CMD6 Set User Enhanced - Start: {1} - Size: {2} ", _parms.DutId, EnhUserDataStartAddress, EnhUserDataAreaSize);
 
                 // Beginning of the Enhanced User data field.
-                cmdValArray[0] = (uint)(0x03880000 + ((EnhUserDataStartAddress & 0xff) << 8));
-                cmdValArray[1] = (uint)(0x03890000 + ((EnhUserDataStartAddress >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x038A0000 + ((EnhUserDataStartAddress >> 16 & 0xff) << 8));
-                cmdValArray[3] = (uint)(0x038B0000 + ((EnhUserDataStartAddress >> 24 & 0xff) << 8));
+                cmdValArray[0] = 0x03880000 + ((EnhUserDataStartAddress & 0xff) << 8);
+                cmdValArray[1] = 0x03890000 + ((EnhUserDataStartAddress >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x038A0000 + ((EnhUserDataStartAddress >> 16 & 0xff) << 8);
+                cmdValArray[3] = 0x038B0000 + ((EnhUserDataStartAddress >> 24 & 0xff) << 8);
 
                 for (uint cnt = 0; cnt < 4; cnt++)
                 {
@@ -1333,9 +1333,9 @@ namespace Emmc450
                 }
 
                 // Size of the Enhanced User Data Area
-                cmdValArray[0] = (uint)(0x038C0000 + ((EnhUserDataAreaSize & 0xff) << 8));
-                cmdValArray[1] = (uint)(0x038D0000 + ((EnhUserDataAreaSize >> 8 & 0xff) << 8));
-                cmdValArray[2] = (uint)(0x038E0000 + ((EnhUserDataAreaSize >> 16 & 0xff) << 8));
+                cmdValArray[0] = 0x038C0000 + ((EnhUserDataAreaSize & 0xff) << 8);
+                cmdValArray[1] = 0x038D0000 + ((EnhUserDataAreaSize >> 8 & 0xff) << 8);
+                cmdValArray[2] = 0x038E0000 + ((EnhUserDataAreaSize >> 16 & 0xff) << 8);
 
                 for (uint cnt = 0; cnt < 3; cnt++)
                 {
@@ -1398,7 +1398,7 @@ namespace Emmc450
                 // GPP1 uses the low nibble (0x01 or 0x02) and GPP2 the high nibble (0x10 or 0x20),
                 // so the sum is the full byte for eCSD[52]. For example, SystemCode on GPP1 plus
                 // NonPersistant on GPP2 gives 0x21, which produces 0x03342100.
-                cmdValArray[0] = (uint)(0x03340000 + (((uint)(byte)ExtGpp1Attr + (uint)(byte)ExtGpp2Attr) << 8));
+                cmdValArray[0] = 0x03340000 + (((uint)(byte)ExtGpp1Attr + (uint)(byte)ExtGpp2Attr) << 8);
 
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdValArray[0], SdResponseType.R1B);
 
@@ -1424,7 +1424,7 @@ namespace Emmc450
 
                 // Same nibble packing as [52]: GPP3 in the low nibble and GPP4 in the high nibble
                 // form the byte for eCSD[53], at index 0x35.
-                cmdValArray[0] = (uint)(0x03350000 + (((uint)(byte)ExtGpp3Attr + (uint)(byte)ExtGpp4Attr) << 8));
+                cmdValArray[0] = 0x03350000 + (((uint)(byte)ExtGpp3Attr + (uint)(byte)ExtGpp4Attr) << 8);
 
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdValArray[0], SdResponseType.R1B);
 

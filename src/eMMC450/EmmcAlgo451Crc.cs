@@ -195,8 +195,7 @@ namespace Emmc450
             int preOpNum = PreRegionOperations.Count();
             for (int opIndex = 0; opIndex < preOpNum; opIndex++)
             {
-                bool requestVal = PreRegionOperations[opIndex].Validate(errors);
-                if (requestVal)
+                if (PreRegionOperations[opIndex].Validate(errors))
                 {
                     retVal = true;
                 }

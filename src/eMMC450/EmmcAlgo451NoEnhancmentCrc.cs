@@ -218,8 +218,7 @@ namespace Emmc450
             // single pass.
             for (int opIndex = 0; opIndex < preOpNum; opIndex++)
             {
-                bool requestVal = PreRegionOperations[opIndex].Validate(errors);
-                if (requestVal)
+                if (PreRegionOperations[opIndex].Validate(errors))
                 {
                     retVal = true;
                 }
@@ -228,8 +227,7 @@ namespace Emmc450
             // reject a job.
             for (int opIndex = 0; opIndex < postOpNum; opIndex++)
             {
-                bool requestVal = PostRegionOperations[opIndex].Validate(errors);
-                if (requestVal)
+                if (PostRegionOperations[opIndex].Validate(errors))
                 {
                     retVal = true;
                 }
