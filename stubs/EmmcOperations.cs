@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
+using AlgoSdCardBasic;
 using SdPhy;
 using ViperExceptions;
 
@@ -51,7 +52,7 @@ namespace eMMC
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 throw Error(ErrorCodes.CommandTimeout, $"CMD6 0x{arg:X8} - Time out error.");
             var status = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            if ((status.ResponseData[0] & 0x80) == 0x80)
+            if ((status.ResponseData[0] & EmmcDriver.REG_SWITCH_ERROR) == EmmcDriver.REG_SWITCH_ERROR)
                 throw Error(ErrorCodes.SwitchError, $"CMD6 0x{arg:X8} - Switch error.");
         }
 
@@ -62,7 +63,7 @@ namespace eMMC
         protected void ReadEcsd(byte[] buffer)
         {
             _api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.R1);
-            var resp = _api.ReadDataEcsd(1, 512, buffer, _parms.BusyTimeoutMs);
+            var resp = _api.ReadDataEcsd(1, EmmcDriver.EXT_CSD_BLOCK_SIZE, buffer, _parms.BusyTimeoutMs);
             if (resp.Fail)
                 throw Error(ErrorCodes.CommandFailed, "CMD8 - Read eCSD - " + resp.ResponseString);
         }
