@@ -4,7 +4,6 @@ using System.ComponentModel;
 using AlgoFoundation;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
-using Emmc450;
 using ViperExceptions;
 using eMMC;
 using SdPhy;

@@ -6,7 +6,6 @@ using AlbeRo.Viper.DriverBase.Driver;
 using AlbeRo.Viper.DriverInterface;
 using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
-using Emmc450;
 using SdPhy;
 using System.Collections.ObjectModel;
 using ViperExceptions;

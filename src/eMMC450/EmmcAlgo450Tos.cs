@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Emmc450;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
 using eMMC;
