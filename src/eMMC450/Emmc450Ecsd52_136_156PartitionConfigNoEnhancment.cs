@@ -953,14 +953,14 @@ namespace Emmc450
             }
 
             // Enhanced Attribute
-            int enhAtrribSumAll = (byte)EnhGpp1Attr + (byte)EnhGpp2Attr + (byte)EnhGpp3Attr + (byte)EnhGpp4Attr + (byte)EnhUSerAttr; // just for the check if we have to set it at all
-            if (enhAtrribSumAll != 0)
+            int enhAttribSumAll = (byte)EnhGpp1Attr + (byte)EnhGpp2Attr + (byte)EnhGpp3Attr + (byte)EnhGpp4Attr + (byte)EnhUSerAttr; // just for the check if we have to set it at all
+            if (enhAttribSumAll != 0)
             {
-                Logger.Info("   DUT{0} - CMD6 Set Enhancement: 0x{1:X} ", _parms.DutId, enhAtrribSumAll);
+                Logger.Info("   DUT{0} - CMD6 Set Enhancement: 0x{1:X} ", _parms.DutId, enhAttribSumAll);
                 uint[] args = new uint[3];
 
                 // Attribute set
-                args[0] = (uint)(0x039C0000 + (enhAtrribSumAll << 8));
+                args[0] = (uint)(0x039C0000 + (enhAttribSumAll << 8));
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, args[0], SdResponseType.LongCrc, false);
                 if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 {

@@ -712,68 +712,68 @@ namespace Emmc450
         /// </summary>
         private Boolean IsChipAlreadyConfigured()
         {
-            Byte btPart20 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp];
-            Byte btPart17 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.PartitionSettingCompleted];
+            Byte enhAttrByte = _emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp];
+            Byte completedByte = _emmcEcsd.EcsdData[(int)EcsdRegisterField.PartitionSettingCompleted];
 
-            Byte btSizeMultGp2_11 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 0];
-            Byte btSizeMultGp2_12 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 1];
-            Byte btSizeMultGp2_13 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 2];
+            Byte gpp1SizeByte0 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 0];
+            Byte gpp1SizeByte1 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 1];
+            Byte gpp1SizeByte2 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 2];
             
-            Byte btSizeMultGp2_21 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 0];
-            Byte btSizeMultGp2_22 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 1];
-            Byte btSizeMultGp2_23 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 2];
+            Byte gpp2SizeByte0 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 0];
+            Byte gpp2SizeByte1 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 1];
+            Byte gpp2SizeByte2 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 2];
 
-            Byte btSizeMultGp2_31 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 0];
-            Byte btSizeMultGp2_32 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 1];
-            Byte btSizeMultGp2_33 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 2];
+            Byte gpp3SizeByte0 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 0];
+            Byte gpp3SizeByte1 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 1];
+            Byte gpp3SizeByte2 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 2];
             
-            Byte btSizeMultGp2_41 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 0];
-            Byte btSizeMultGp2_42 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 1];
-            Byte btSizeMultGp2_43 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 2];
+            Byte gpp4SizeByte0 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 0];
+            Byte gpp4SizeByte1 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 1];
+            Byte gpp4SizeByte2 = _emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 2];
 
             // Each size is three little-endian register bytes. For example, bytes 0x10, 0x02, 0x00
             // give 0x000210.
-            Int64 lDevSizes1 = btSizeMultGp2_11 | (((Int64)btSizeMultGp2_12) << 8) | (((Int64)btSizeMultGp2_13) << 16);
-            Int64 lDevSizes2 = btSizeMultGp2_21 | (((Int64)btSizeMultGp2_22) << 8) | (((Int64)btSizeMultGp2_23) << 16);
-            Int64 lDevSizes3 = btSizeMultGp2_31 | (((Int64)btSizeMultGp2_32) << 8) | (((Int64)btSizeMultGp2_33) << 16);
-            Int64 lDevSizes4 = btSizeMultGp2_41 | (((Int64)btSizeMultGp2_42) << 8) | (((Int64)btSizeMultGp2_43) << 16);
+            Int64 devGpp1Size = gpp1SizeByte0 | (((Int64)gpp1SizeByte1) << 8) | (((Int64)gpp1SizeByte2) << 16);
+            Int64 devGpp2Size = gpp2SizeByte0 | (((Int64)gpp2SizeByte1) << 8) | (((Int64)gpp2SizeByte2) << 16);
+            Int64 devGpp3Size = gpp3SizeByte0 | (((Int64)gpp3SizeByte1) << 8) | (((Int64)gpp3SizeByte2) << 16);
+            Int64 devGpp4Size = gpp4SizeByte0 | (((Int64)gpp4SizeByte1) << 8) | (((Int64)gpp4SizeByte2) << 16);
 
-            Byte btupAttrGpp2     = (byte)(btPart20 & 0x1F);
-            Byte btupAttrCompleet = (byte)(btPart17 & 0x1);
+            Byte devEnhAttributes     = (byte)(enhAttrByte & 0x1F);
+            Byte devCompleted = (byte)(completedByte & 0x1);
 
             // The enhanced values occupy separate bits 1 to 4, so their sum equals their bitwise
             // OR. For example, GPP1 plus GPP3 gives 0x2 + 0x8 = 0x0A.
-            Byte jobAttrGpp        = (byte)((byte)EnhGpp1Attr + (byte)EnhGpp2Attr + (byte)EnhGpp3Attr + (byte)EnhGpp4Attr);
+            Byte jobEnhAttributes        = (byte)((byte)EnhGpp1Attr + (byte)EnhGpp2Attr + (byte)EnhGpp3Attr + (byte)EnhGpp4Attr);
             // For GPP1 and GPP2, the low and high nibble values add up to the eCSD[52] byte. For
             // example, system code for GPP1 (0x1) plus non-persistent for GPP2 (0x20) gives 0x21.
-            Byte jobAttrGppExtDev2 = (byte)((byte)ExtGpp1Attr + (byte)ExtGpp2Attr);
-            Byte jobAttrGppExtDev4 = (byte)((byte)ExtGpp3Attr + (byte)ExtGpp4Attr);
+            Byte jobExtAttrGpp1_2 = (byte)((byte)ExtGpp1Attr + (byte)ExtGpp2Attr);
+            Byte jobExtAttrGpp3_4 = (byte)((byte)ExtGpp3Attr + (byte)ExtGpp4Attr);
 
             Console.WriteLine("DUT{0}  - Job settings - GPP1-Size:{1:X} - GPP1-Size:{2:X} - GPP1-Size:{3:X} - GPP1-Size:{4:X}", _parms.DutId, GenPurposePartition1Size, GenPurposePartition2Size, GenPurposePartition3Size, GenPurposePartition4Size);
-            Console.WriteLine("DUT{0}  - Job settings - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", _parms.DutId, jobAttrGppExtDev2, jobAttrGppExtDev4, jobAttrGpp);
-            Console.WriteLine("DUT{0}  - From device  - GPP1-Size:{1:X} - GPP1-Size:{2:X} - GPP1-Size:{3:X} - GPP1-Size:{4:X}", _parms.DutId, lDevSizes1, lDevSizes2, lDevSizes3, lDevSizes4);
-            Console.WriteLine("DUT{0}  - From device  - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", _parms.DutId, _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1], _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3], btupAttrGpp2);
+            Console.WriteLine("DUT{0}  - Job settings - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", _parms.DutId, jobExtAttrGpp1_2, jobExtAttrGpp3_4, jobEnhAttributes);
+            Console.WriteLine("DUT{0}  - From device  - GPP1-Size:{1:X} - GPP1-Size:{2:X} - GPP1-Size:{3:X} - GPP1-Size:{4:X}", _parms.DutId, devGpp1Size, devGpp2Size, devGpp3Size, devGpp4Size);
+            Console.WriteLine("DUT{0}  - From device  - GPP Ext Attribute1: {1:X} - GPP Ext Attribute2: {2:X} - Enh Attribute: {3} ", _parms.DutId, _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1], _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3], devEnhAttributes);
 
-            if (GenPurposePartition1Size != lDevSizes1 || GenPurposePartition2Size != lDevSizes2 ||
-                GenPurposePartition3Size != lDevSizes3 || GenPurposePartition4Size != lDevSizes4)
+            if (GenPurposePartition1Size != devGpp1Size || GenPurposePartition2Size != devGpp2Size ||
+                GenPurposePartition3Size != devGpp3Size || GenPurposePartition4Size != devGpp4Size)
             {
                 return false;
             }
 
             // The whole extended attribute bytes are compared, so any bits the device holds
             // outside the job's values also count as a mismatch.
-            if (_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] != jobAttrGppExtDev2 ||
-                _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] != jobAttrGppExtDev4)
+            if (_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] != jobExtAttrGpp1_2 ||
+                _emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] != jobExtAttrGpp3_4)
             {
                 return false;
             }
 
-            if (btupAttrGpp2 != jobAttrGpp)
+            if (devEnhAttributes != jobEnhAttributes)
             {
                 return false;
             }
 
-            if ((byte)PartSettingCompleted != btupAttrCompleet)
+            if ((byte)PartSettingCompleted != devCompleted)
             { 
                 return false;
             }
@@ -1018,18 +1018,18 @@ namespace Emmc450
         /// </summary>
         private void VerifyPartitionSettings(Byte[] ecsdData, bool checkCompletionBit=true)
         {
-            Int64 lDevSizes1 = ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 2]) << 16);
-            Int64 lDevSizes2 = ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 2]) << 16);
-            Int64 lDevSizes3 = ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 2]) << 16);
-            Int64 lDevSizes4 = ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 2]) << 16);
+            Int64 devGpp1Size = ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart1Sizes + 2]) << 16);
+            Int64 devGpp2Size = ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart2Sizes + 2]) << 16);
+            Int64 devGpp3Size = ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart3Sizes + 2]) << 16);
+            Int64 devGpp4Size = ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 0] | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 1]) << 8) | (((Int64)ecsdData[(int)EcsdRegisterField.GenPurPart4Sizes + 2]) << 16);
 
             // Each enhanced value is masked from eCSD[156] using its own enum value. The masked
             // result can then be compared directly with the cast job property, since both are
             // either 0 or that bit.
-            Byte btPart20 = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp1.Enhanced);
-            Byte btPart19 = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp2.Enhanced);
-            Byte btPart18 = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp3.Enhanced);
-            Byte btPart21 = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp4.Enhanced);
+            Byte enhGpp1Read = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp1.Enhanced);
+            Byte enhGpp2Read = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp2.Enhanced);
+            Byte enhGpp3Read = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp3.Enhanced);
+            Byte enhGpp4Read = (byte)(ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp4.Enhanced);
 
             // The extended attributes keep their nibble position without shifting. The GPP2 and
             // GPP4 results are therefore compared with the enum values 0x10 and 0x20.
@@ -1038,44 +1038,44 @@ namespace Emmc450
             Byte btExtAttrGpp3 = (byte)(ecsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp3Mask);
             Byte btExtAttrGpp4 = (byte)(ecsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp4Mask);
 
-            Byte btpAttrCompleet = (byte)(ecsdData[(int)EcsdRegisterField.PartitionSettingCompleted] & (int)SfValuePartCompleted.NotifyDevice0x1);
+            Byte completedRead = (byte)(ecsdData[(int)EcsdRegisterField.PartitionSettingCompleted] & (int)SfValuePartCompleted.NotifyDevice0x1);
 
-            Logger.Info("DUT{0}  - From device  - Complete Bit:0x{1:X}", _parms.DutId, btpAttrCompleet);
-            Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}", _parms.DutId, lDevSizes1, lDevSizes2, lDevSizes3, lDevSizes4);
+            Logger.Info("DUT{0}  - From device  - Complete Bit:0x{1:X}", _parms.DutId, completedRead);
+            Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}", _parms.DutId, devGpp1Size, devGpp2Size, devGpp3Size, devGpp4Size);
             Logger.Info("DUT{0}  - From device  - Ext Attr[52]:0x{1:X} - Ext Attr[53]:0x{2:X} - Enh Attr[156]:0x{3:X} ", _parms.DutId, ecsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1], ecsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3], ecsdData[(int)EcsdRegisterField.EnhPartAttrsGpp]);
 
-            if (GenPurposePartition1Size != lDevSizes1)
+            if (GenPurposePartition1Size != devGpp1Size)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[145:143] General Purpose Partition 1 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition1Size, lDevSizes1));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[145:143] General Purpose Partition 1 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition1Size, devGpp1Size));
             }
-            if (GenPurposePartition2Size != lDevSizes2)
+            if (GenPurposePartition2Size != devGpp2Size)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[148:146] General Purpose Partition 2 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition2Size, lDevSizes2));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[148:146] General Purpose Partition 2 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition2Size, devGpp2Size));
             }
-            if (GenPurposePartition3Size != lDevSizes3)
+            if (GenPurposePartition3Size != devGpp3Size)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[151:149] General Purpose Partition 3 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition3Size, lDevSizes3));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[151:149] General Purpose Partition 3 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition3Size, devGpp3Size));
             }
-            if (GenPurposePartition4Size != lDevSizes4)
+            if (GenPurposePartition4Size != devGpp4Size)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[154:152] General Purpose Partition 4 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition4Size, lDevSizes4));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[154:152] General Purpose Partition 4 size does not match - Expected: {0} - from eMMC {1}", GenPurposePartition4Size, devGpp4Size));
             }
 
-            if ((byte)EnhGpp1Attr != btPart20)
+            if ((byte)EnhGpp1Attr != enhGpp1Read)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit1:  General Purpose Partition 1 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp1Attr, btPart20));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit1:  General Purpose Partition 1 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp1Attr, enhGpp1Read));
             }
-            if ((byte)EnhGpp2Attr != btPart19)
+            if ((byte)EnhGpp2Attr != enhGpp2Read)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit2:  General Purpose Partition 2 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp2Attr, btPart19));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit2:  General Purpose Partition 2 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp2Attr, enhGpp2Read));
             }
-            if ((byte)EnhGpp3Attr != btPart18)
+            if ((byte)EnhGpp3Attr != enhGpp3Read)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit3:  General Purpose Partition 3 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp3Attr, btPart18));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit3:  General Purpose Partition 3 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp3Attr, enhGpp3Read));
             }
-            if ((byte)EnhGpp4Attr != btPart21)
+            if ((byte)EnhGpp4Attr != enhGpp4Read)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit4:  General Purpose Partition 4 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp4Attr, btPart21));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit4:  General Purpose Partition 4 Enhanced attribute does not match- Expected: {0} - from eMMC {1}", (byte)EnhGpp4Attr, enhGpp4Read));
             }
 
 
@@ -1096,9 +1096,9 @@ namespace Emmc450
                 throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[156] - Bit4:  General Purpose Partition 4 Extended attribute does not match- Expected: {0} - from eMMC {1}", (byte)ExtGpp4Attr, btExtAttrGpp4));
             }
 
-            if (checkCompletionBit && (byte)PartSettingCompleted != btpAttrCompleet)
+            if (checkCompletionBit && (byte)PartSettingCompleted != completedRead)
             {
-                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[155] - Bit0:  Partition Settings Completed does not match- Expected: {0} - from eMMC {1}", (byte)PartSettingCompleted, btpAttrCompleet));
+                throw new ViperException(ErrorCodes.PartitionSizeInvalid, string.Format("eCSD[155] - Bit0:  Partition Settings Completed does not match- Expected: {0} - from eMMC {1}", (byte)PartSettingCompleted, completedRead));
             }
 
         }
@@ -1109,7 +1109,7 @@ namespace Emmc450
         /// </summary>
         Boolean StoreGen1UserParameter()
         {
-            Byte btPart1 = (byte)(_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] & ECsd52GenPurposePartExtendedAttributGpp1Mask);
+            Byte extAttrRead = (byte)(_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] & ECsd52GenPurposePartExtendedAttributGpp1Mask);
             Int32 bPart17 = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp1.Enhanced) >> 1;
 
             // The size is rebuilt from its three little-endian bytes, the inverse of the CMD6
@@ -1120,20 +1120,20 @@ namespace Emmc450
 
             EnhGpp1Attr = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp1.Enhanced) != 0 ? SfValueEnhGpp1.Enhanced : SfValueEnhGpp1.Default;
 
-            if (btPart1 == 0x0)
+            if (extAttrRead == 0x0)
                 ExtGpp1Attr = SfValueExtGpp1.Default;
-            else if (btPart1 == 0x1)
+            else if (extAttrRead == 0x1)
                 ExtGpp1Attr = SfValueExtGpp1.SystemCode0x1;
-            else if (btPart1 == 0x2)
+            else if (extAttrRead == 0x2)
                 ExtGpp1Attr = SfValueExtGpp1.NonPersistent0X2;
             else
             {
-                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[52] - mask 0x0F - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", btPart1));
+                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[52] - mask 0x0F - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", extAttrRead));
             }
 
             Logger.Info("   DUT{0} - General Purpose Partition 1 Size = 0x{1:X}", _parms.DutId, GenPurposePartition1Size);
             Logger.Info("   DUT{0} - General Purpose Partition 1 Enhancment = {1} - {2}", _parms.DutId, bPart17, EnhGpp1Attr);
-            Logger.Info("   DUT{0} - General Purpose Partition 1 Extended Attribute  = {1} - {2}", _parms.DutId, btPart1, ExtGpp1Attr);
+            Logger.Info("   DUT{0} - General Purpose Partition 1 Extended Attribute  = {1} - {2}", _parms.DutId, extAttrRead, ExtGpp1Attr);
 
             if (GenPurposePartition1Size != 0)
                 return true;
@@ -1146,7 +1146,7 @@ namespace Emmc450
         /// </summary>
         Boolean StoreGen2UserParameter()
         {
-            Byte btPart1 = (byte)((_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] & ECsd52GenPurposePartExtendedAttributGpp2Mask) >> 4);
+            Byte extAttrRead = (byte)((_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp2AndGpp1] & ECsd52GenPurposePartExtendedAttributGpp2Mask) >> 4);
             Int32 bPart17 = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp2.Enhanced) >> 2;
 
             GenPurposePartition2Size = (UInt32)_emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart2Sizes];
@@ -1156,20 +1156,20 @@ namespace Emmc450
             EnhGpp2Attr = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp2.Enhanced) != 0 ? SfValueEnhGpp2.Enhanced : SfValueEnhGpp2.Default;
 
 
-            if (btPart1 == 0x0)
+            if (extAttrRead == 0x0)
                 ExtGpp2Attr = SfValueExtGpp2.Default;
-            else if (btPart1 == 0x1)
+            else if (extAttrRead == 0x1)
                 ExtGpp2Attr = SfValueExtGpp2.SystemCode0x1;
-            else if (btPart1 == 0x2)
+            else if (extAttrRead == 0x2)
                 ExtGpp2Attr = SfValueExtGpp2.NonPersistant0x2;
             else
             {
-                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0xF0 - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", btPart1));
+                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0xF0 - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", extAttrRead));
             }
 
             Logger.Info("   DUT{0} - General Purpose Partition 2 Size = 0x{1:X}", _parms.DutId, GenPurposePartition2Size);
             Logger.Info("   DUT{0} - General Purpose Partition 2 Enhancment = {1} - {2}", _parms.DutId, bPart17, EnhGpp2Attr);
-            Logger.Info("   DUT{0} - General Purpose Partition 2 Extended Attribute  = {1} - {2}", _parms.DutId, btPart1, ExtGpp2Attr);
+            Logger.Info("   DUT{0} - General Purpose Partition 2 Extended Attribute  = {1} - {2}", _parms.DutId, extAttrRead, ExtGpp2Attr);
 
             if (GenPurposePartition2Size != 0)
                 return true;
@@ -1182,7 +1182,7 @@ namespace Emmc450
         /// </summary>
         Boolean StoreGen3UserParameter()
         {
-            Byte btPart1 = (byte)(_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp3Mask);
+            Byte extAttrRead = (byte)(_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp3Mask);
             Int32 bPart17 = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (Int32)SfValueEnhGpp3.Enhanced) >> 3;
 
             GenPurposePartition3Size = (UInt32)_emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart3Sizes];
@@ -1191,20 +1191,20 @@ namespace Emmc450
 
             EnhGpp3Attr = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (int)SfValueEnhGpp3.Enhanced) != 0 ? SfValueEnhGpp3.Enhanced : SfValueEnhGpp3.Default;
 
-            if (btPart1 == 0x0)
+            if (extAttrRead == 0x0)
                 ExtGpp3Attr = SfValueExtGpp3.Default;
-            else if (btPart1 == 0x1)
+            else if (extAttrRead == 0x1)
                 ExtGpp3Attr = SfValueExtGpp3.SystemCode0x1;
-            else if (btPart1 == 0x2)
+            else if (extAttrRead == 0x2)
                 ExtGpp3Attr = SfValueExtGpp3.NonPersistant0x2;
             else
             {
-                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0x0F - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", btPart1));
+                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0x0F - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", extAttrRead));
             }
 
             Logger.Info("   DUT{0} - General Purpose Partition 3 Size = 0x{1:X}", _parms.DutId, GenPurposePartition3Size);
             Logger.Info("   DUT{0} - General Purpose Partition 3 Enhancment = {1} - {2}", _parms.DutId, bPart17, EnhGpp3Attr);
-            Logger.Info("   DUT{0} - General Purpose Partition 3 Extended Attribute  = {1} - {2}", _parms.DutId, btPart1, ExtGpp3Attr);
+            Logger.Info("   DUT{0} - General Purpose Partition 3 Extended Attribute  = {1} - {2}", _parms.DutId, extAttrRead, ExtGpp3Attr);
 
             if (GenPurposePartition3Size != 0)
                 return true;
@@ -1217,7 +1217,7 @@ namespace Emmc450
         /// </summary>
         Boolean StoreGen4UserParameter()
         {
-            Byte btPart1 = (byte)((_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp4Mask) >> 4);
+            Byte extAttrRead = (byte)((_emmcEcsd.EcsdData[(int)EcsdRegisterField.ExtPartAttrGpp4AndGpp3] & ECsd53GenPurposePartExtendedAttributGpp4Mask) >> 4);
             Int32 bPart17 = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (Int32)SfValueEnhGpp4.Enhanced) >> 4;
 
             GenPurposePartition4Size = (UInt32)_emmcEcsd.EcsdData[(int)EcsdRegisterField.GenPurPart4Sizes];
@@ -1226,20 +1226,20 @@ namespace Emmc450
 
             EnhGpp4Attr = (_emmcEcsd.EcsdData[(int)EcsdRegisterField.EnhPartAttrsGpp] & (Int32)SfValueEnhGpp4.Enhanced) != 0 ? SfValueEnhGpp4.Enhanced : SfValueEnhGpp4.Default;
 
-            if (btPart1 == 0x0)
+            if (extAttrRead == 0x0)
                 ExtGpp4Attr = SfValueExtGpp4.Default;
-            else if (btPart1 == 0x1)
+            else if (extAttrRead == 0x1)
                 ExtGpp4Attr = SfValueExtGpp4.SystemCode0x1;
-            else if (btPart1 == 0x2)
+            else if (extAttrRead == 0x2)
                 ExtGpp4Attr = SfValueExtGpp4.NonPersistant0x2;
             else
             {
-                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0xF0 - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", btPart1));
+                throw new ViperException(ErrorCodes.IoDemInvalidGuid, string.Format("eCSD[53] - mask 0xF0 - Invalid Parameter from chip: 0x{0:X} - must be between 0 and 2 ", extAttrRead));
             }
 
             Logger.Info("   DUT{0} - General Purpose Partition 4 Size = 0x{1:X}", _parms.DutId, GenPurposePartition4Size);
             Logger.Info("   DUT{0} - General Purpose Partition 4 Enhancment = {1} - {2}", _parms.DutId, bPart17, EnhGpp4Attr);
-            Logger.Info("   DUT{0} - General Purpose Partition 4 Extended Attribute  = {1} - {2}", _parms.DutId, btPart1, ExtGpp4Attr);
+            Logger.Info("   DUT{0} - General Purpose Partition 4 Extended Attribute  = {1} - {2}", _parms.DutId, extAttrRead, ExtGpp4Attr);
 
             if (GenPurposePartition4Size != 0)
                 return true;
