@@ -63,8 +63,6 @@ namespace eMMC
 
     public enum SdDataWidth
     {
-        Width1 = 1,
-        Width4 = 4,
         Width8 = 8,
     }
 

@@ -314,10 +314,8 @@ namespace SdPhy
 
         public uint GetCrcResultRegisterValue() => _crc;
 
-        /// <summary>Levels of the site's debug outputs.</summary>
-        public Dictionary<string, bool> DebugPins { get; } = new Dictionary<string, bool>();
-
-        public void SetDebugPin(string pin, bool level) => DebugPins[pin] = level;
+        /// <summary>The site's debug outputs are wired to nothing here.</summary>
+        public void SetDebugPin(string pin, bool level) { }
     }
 
     public static class Crc32
